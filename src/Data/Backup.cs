@@ -144,7 +144,7 @@ public static class Backup {
     /// source key against the existing set — an existing match is updated in place (so this
     /// device's playlist id is reused), keeping repeated backups of the same sources lossless
     /// instead of duplicating them.
-    public static (int playlists, int favorites, int recents) Import(Store store, Settings s, string json)
+    public static (int Playlists, int Favorites, int History) Import(Store store, Settings s, string json)
     {
         JsonElement root;
         // Any parse failure is reported the same way, because the caller only needs to know the

@@ -218,6 +218,9 @@ public sealed partial class EpgRepository
             : new(current, idx + 1 < list.Count ? list[idx + 1] : null);
     }
 
+    /// <summary>The programme on now, from <see cref="NowNext"/>.</summary>
+    public static Programme? Now(Dictionary<string, List<Programme>> guide, string? epgId) => NowNext(guide, epgId).Now;
+
     /// <summary>
     /// Only the memory entry is removed; a later Cached call can reload it from disk.
     /// </summary>

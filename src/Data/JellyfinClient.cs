@@ -398,13 +398,13 @@ public sealed class JellyfinClient : IMediaMetadataSource
             Name: J.Str(o, "Name") ?? "Movie",
             Plot: J.Str(o, "Overview"),
             Genre: JoinArr(o, "Genres"),
-            Year: year,
+            ReleaseDate: year,
             Rating: Rating(o),
             DurationSecs: Ticks(J.Long(o, "RunTimeTicks")),
             Director: J.NullIfBlank(director),
             Cast: J.NullIfBlank(cast),
-            LargePoster: Backdrop(o, id),
-            Poster: PosterUrl(id));
+            Backdrop: Backdrop(o, id),
+            Cover: PosterUrl(id));
     }
 
     public async Task<SeriesInfo> GetSeriesInfoAsync(string seriesId, CancellationToken ct = default)
@@ -440,9 +440,9 @@ public sealed class JellyfinClient : IMediaMetadataSource
             Name: J.Str(series, "Name") ?? "Series",
             Plot: J.Str(series, "Overview"),
             Genre: JoinArr(series, "Genres"),
-            Year: J.Int(series, "ProductionYear") is { } py && py > 0 ? py.ToString() : null,
+            ReleaseDate: J.Int(series, "ProductionYear") is { } py && py > 0 ? py.ToString() : null,
             Rating: Rating(series),
-            Poster: PosterUrl(seriesId), Backdrop: Backdrop(series, seriesId), Seasons: seasons);
+            Cover: PosterUrl(seriesId), Backdrop: Backdrop(series, seriesId), Seasons: seasons);
     }
 
     public string EpisodeUrl(Episode ep) => "jellyfin://item/" + ep.Id;

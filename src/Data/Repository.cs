@@ -47,7 +47,7 @@ public sealed class Repository
 
     // ----------------------- cache -----------------------
 
-    public (PlaylistContent Content, DateTime FetchedAt)? Cached(PlaylistEntity p)
+    public (PlaylistContent Content, DateTime At)? Cached(PlaylistEntity p)
     {
         // Memory entries are returned whatever their age; only LoadAsync checks MaxAge.
         if (_content.TryGetValue(p.Id, out var m)) return m;
@@ -55,7 +55,7 @@ public sealed class Repository
         // it is kept in memory.
         if (DiskCache.LoadContent(p.Id, SourceKey(p)) is { } dm)
         {
-            _content[p.Id] = (dm.Content, dm.FetchedAt);
+            _content[p.Id] = (dm.content, dm.cachedUtc);
             return dm;
         }
         return null;
@@ -119,7 +119,7 @@ public sealed class Repository
 
     // ----------------------- EPG -----------------------
 
-    public (Dictionary<string, List<Programme>>? Map, DateTime FetchedAt)? CachedEpg(PlaylistEntity p)
+    public (Dictionary<string, List<Programme>> Guide, DateTime At)? CachedEpg(PlaylistEntity p)
     {
         _content.TryGetValue(p.Id, out var pc);
         // With no content in memory the detected guide URL is null and only the playlist's own

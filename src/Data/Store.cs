@@ -1,6 +1,5 @@
 using Nova.Models;
 using System.Text.Json;
-using Nova.Security;
 
 namespace Nova.Data;
 

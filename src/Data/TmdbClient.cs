@@ -9,7 +9,7 @@ namespace Nova.Data;
 /// </summary>
 public static partial class TmdbClient
 {
-    private const string Api = "https://api.themoviedb.org/3";
+    internal static string Api = "https://api.themoviedb.org/3";
     private const string Img = "https://image.tmdb.org/t/p";
 
     public static string? PosterUrl(string? path) => NullIfBlank(path) is { } p ? Img + "/w500" + p : null;

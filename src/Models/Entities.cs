@@ -135,3 +135,42 @@ public static class EntityExtensions
       NeedsStalkerResolve = r.NeedsStalkerResolve,
    };
 }
+
+/// <summary>A programme reminder. Identity is (ChannelId, StartMs) everywhere in the store.</summary>
+public sealed class ReminderEntity
+{
+   public long PlaylistId { get; set; }
+   public string ChannelId { get; set; } = "";
+   public string ChannelName { get; set; } = "";
+   public string StreamUrl { get; set; } = "";
+   public string? LogoUrl { get; set; }
+   public string? Group { get; set; }
+   public string Kind { get; set; } = nameof(ContentKind.LIVE);
+   public bool NeedsStalkerResolve { get; set; }
+   public string? EpgId { get; set; }
+   public string ProgrammeTitle { get; set; } = "";
+   public long StartMs { get; set; }
+   public long StopMs { get; set; }
+   public long TriggerAt { get; set; }
+   /// <summary>The lead-time alert has been shown.</summary>
+   public bool Notified { get; set; }
+   /// <summary>The series rule that planned it; null for a reminder set by hand.</summary>
+   public string? RuleId { get; set; }
+}
+
+/// <summary>A programme queued for recording; the recorder starts it and removes it.</summary>
+public sealed class ScheduledRecording
+{
+   /// <summary>New for each recording, like <see cref="SeriesRule.Id"/>: its creators leave it out.</summary>
+   public string Id { get; set; } = Guid.NewGuid().ToString("N");
+   public long PlaylistId { get; set; }
+   public string ChannelId { get; set; } = "";
+   public string? ChannelName { get; set; }
+   public string? StreamUrl { get; set; }
+   public bool NeedsStalkerResolve { get; set; }
+   public string? Title { get; set; }
+   public string? Description { get; set; }
+   public long StartMs { get; set; }
+   public long StopMs { get; set; }
+   public string? RuleId { get; set; }
+}

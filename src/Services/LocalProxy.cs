@@ -64,7 +64,7 @@ public sealed class LocalProxy : IDisposable
 
     /// <param name="route">Where an upstream connection goes, resolved PER CONNECTION - a
     /// long-lived shared instance (the app-wide one) must follow live changes like the proxy
-    /// switch; null or Direct connects straight.</param>
+    /// switch; null or NONE connects straight.</param>
     /// <param name="blocked">Polled per request once the listener exists: a network can open
     /// between a constructor check and the listener coming up, and this is how 'offline' stays
     /// true for the whole life of the instance.</param>
@@ -223,7 +223,7 @@ public sealed class LocalProxy : IDisposable
             };
             // Origins are relayed whatever certificate they present.
             handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, _) => true;
-            if (route is not null && route.Type != ProxyType.Direct)
+            if (route is not null && route.Type != ProxyType.NONE)
             {
                 handler.Proxy = new NovaWebProxy(route);
                 handler.UseProxy = true;
@@ -346,7 +346,7 @@ public sealed class LocalProxy : IDisposable
         var c = new TcpClient { NoDelay = true };
         try
         {
-            if (route is null || route.Type == ProxyType.Direct || route.Bypasses(host))
+            if (route is null || route.Type == ProxyType.NONE || route.Bypasses(host))
             {
                 await c.ConnectAsync(host, port, cts.Token);
                 return c;
