@@ -280,7 +280,7 @@ public sealed class AppState : ObservableObject
     private CancellationTokenSource? _loadCts;
     private DateTime _contentAtUtc;
 
-    public async void SelectPlaylist(PlaylistEntity p, bool forceRefresh = false)
+    public async void SelectPlaylist(PlaylistEntity p, bool forceRefresh = false, bool save = true)
     {
         // Cancelling the previous load first is what makes the newest selection win: every await
         // below checks its own token, so an older call returns without touching state.
@@ -289,8 +289,8 @@ public sealed class AppState : ObservableObject
         // this call is still awaiting; checks must use this call's own source.
         var cts = _loadCts = new CancellationTokenSource();
         ActivePlaylist = p;
-        Settings.LastPlaylistId = p.Id;
-        Settings.Save();
+        // save: false leaves the remembered playlist as it is (a start, or a reminder's switch).
+        if (save) { Settings.LastPlaylistId = p.Id; Settings.Save(); }
         Http.SetStreamHeaders(p.UserAgent, p.HttpReferrer);
         // Pre-resolved URLs carry the previous playlist's tokens, so they must not be served for
         // the new one.
@@ -561,7 +561,7 @@ public sealed class AppState : ObservableObject
     public void DeletePlaylist(PlaylistEntity p)
     {
         Store.DeletePlaylist(p.Id);
-        Repo.Invalidate(p.Id, alsoDisk: true);
+        Repo.Invalidate(p.Id, dropDisk: true);
         // -1 marks that no playlist is remembered for the next launch.
         if (Settings.LastPlaylistId == p.Id) { Settings.LastPlaylistId = -1; Settings.Save(); }
         if (ActivePlaylist?.Id == p.Id)
@@ -900,7 +900,7 @@ public sealed class AppState : ObservableObject
     /// TMDB metadata for a title, cached per (kind, title) including misses. Null when no key is
     /// set, which is the default and costs nothing.
     /// </summary>
-    public async Task<TmdbInfo?> TmdbInfoAsync(string name, bool isSeries)
+    public async Task<TmdbInfo?> TmdbInfoAsync(string name, bool isSeries = false)
     {
         var key = Settings.TmdbApiKey?.Trim();
         if (string.IsNullOrEmpty(key)) return null;
@@ -936,13 +936,15 @@ public sealed class AppState : ObservableObject
 
     public Channel EpisodeChannel(Channel parent, SeriesInfo info, Episode ep)
     {
-        var ch = parent with { Id = EpisodeChannelId(ep) };
-        ch.Name = $"{info.Name} S{ep.Season}E{ep.Number}"
-                  + (string.IsNullOrWhiteSpace(ep.Title) || ep.Title.StartsWith("Episode ") ? "" : $" · {ep.Title}");
-        ch.StreamUrl = Repo.Metadata(ActivePlaylist!).EpisodeUrl(ep);
-        ch.Kind = ContentKind.SERIES;           // finite: gets a seek bar and episode keys
-        ch.NeedsStalkerResolve = false;
-        return ch;
+        return parent with
+        {
+            Id = EpisodeChannelId(ep),
+            Name = $"{info.Name} S{ep.Season}E{ep.Number}"
+                   + (string.IsNullOrWhiteSpace(ep.Title) || ep.Title.StartsWith("Episode ") ? "" : $" · {ep.Title}"),
+            StreamUrl = Repo.Metadata(ActivePlaylist!).EpisodeUrl(ep),
+            Kind = ContentKind.SERIES,           // finite: gets a seek bar and episode keys
+            NeedsStalkerResolve = false,
+        };
     }
 
     // ── Binge queue: a series plays episode after episode until you stop ──

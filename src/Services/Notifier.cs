@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
-using CommunityToolkit.WinUI.Notifications;
+using Microsoft.Toolkit.Uwp.Notifications;
 using Nova.Ui;
 
 namespace Nova.Services;
@@ -122,7 +122,7 @@ public static class Notifier
 
             // Tag and group together identify the toast, so Remove with the same caller tag finds
             // it, and showing again with the same tag replaces the earlier one.
-            _ = b.Show(t =>
+            b.Show(t =>
             {
                 t.Tag = Tag(tag);
                 t.Group = "nova";

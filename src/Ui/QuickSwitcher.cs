@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Nova.Models;
 namespace Nova.Ui;
 /// <summary>
 /// Command palette. One box, searched together: the screens, and every channel and film in the

@@ -472,7 +472,7 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
             // The player needs its HWND before Play() for the video to embed.
             for (var i = 0; i < 40 && _preview!.Hwnd == IntPtr.Zero; i++) await Task.Delay(25);
 
-            var url = await S.Player.ResolveUrlAsync(ch);
+            var url = await S.ResolveUrlAsync(ch);
             // Selection, unload or Dispose may all have happened during the awaits above, so
             // everything is re-checked before touching the player.
             if (token != _previewToken || !IsLoaded || _preview == null) return;

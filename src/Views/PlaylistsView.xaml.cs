@@ -94,7 +94,7 @@ public partial class PlaylistsView : UserControl, INavView
         if (created is null) return;
 
         Reload();
-        App.State.SelectPlaylist(created, refresh: false);
+        App.State.SelectPlaylist(created, forceRefresh: false);
         MainWindow.Instance.Navigate(new HomeView());
     }
 

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using Nova.Services;
 using Nova.Models;
-using Nova.Services.Update;
 
 namespace Nova.Views;
 
