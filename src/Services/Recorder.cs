@@ -325,7 +325,7 @@ public sealed class Recorder
             StopMs = p.StopMs,
         });
         _app.ShowToast($"Will record {p.Title} on {ch.Name} at {p.StartLocal:ddd HH:mm}");
-        Changed?.Invoke();
+        RaiseChanged();
         // If the programme is already inside its padded window, the recording starts now instead
         // of up to 10 seconds later.
         Tick(); // In case it's already on.
@@ -344,7 +344,7 @@ public sealed class Recorder
                 _app.Store.SkipRuleAiring(r.RuleId, r.ChannelId, r.StartMs);
             }
         }
-        Changed?.Invoke();
+        RaiseChanged();
     }
 
     /// <summary>Cancel one scheduled recording: removes it and marks that airing so a series rule doesn't re-create it.</summary>
@@ -355,7 +355,7 @@ public sealed class Recorder
         {
             _app.Store.SkipRuleAiring(r.RuleId, r.ChannelId, r.StartMs);
         }
-        Changed?.Invoke();
+        RaiseChanged();
     }
 
     /// <summary>So a brand-new schedule shows straight away (used after adding a rule).</summary>
