@@ -5,8 +5,8 @@ namespace Nova.Services;
 
 /// <summary>
 /// The process-wide LibVLC and the media every player opens: with the user's playback settings,
-/// the stream headers, and LocalProxy as the HTTP proxy, so the proxy, the WireGuard tunnel and
-/// the kill switch reach the players too.
+/// the stream headers, and LocalProxy carrying every HTTP(S) stream, so the proxy, the WireGuard
+/// tunnel and the kill switch reach the players too.
 /// </summary>
 public static class VlcEngine
 {
@@ -34,7 +34,11 @@ public static class VlcEngine
     /// <summary>A media for <paramref name="url"/>. A backup playlist hands in its own headers.</summary>
     public static Media NewMedia(string url, Settings settings, bool liveTuning, string? userAgent = null, string? referer = null)
     {
-        var media = new Media(Lib, url, FromType.FromLocation);
+        // LocalProxy's relay form (http://127.0.0.1:port/r/https/host/path): a loopback http URL
+        // reaches the relay whichever of VLC's HTTP modules opens it (not all of them take
+        // --http-proxy), and the relay brings a playlist's segments back through itself.
+        var http = url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+        var media = new Media(Lib, http ? LocalProxy.Shared.Wrap(url) : url, FromType.FromLocation);
         var caching = CachingMs(settings.BufferPreset);
         media.AddOption($":network-caching={caching}");
         if (liveTuning)
@@ -49,8 +53,6 @@ public static class VlcEngine
         if (settings.EvenLoudness) media.AddOption(":audio-filter=normvol");
         media.AddOption(":http-user-agent=" + (J.NullIfBlank(userAgent) ?? Http.StreamUserAgent));
         if ((J.NullIfBlank(referer) ?? Http.StreamReferer) is { } r) media.AddOption(":http-referrer=" + r);
-        if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            media.AddOption($":http-proxy=http://127.0.0.1:{LocalProxy.Shared.Port}/");
         return media;
     }
 

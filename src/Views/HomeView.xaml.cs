@@ -30,6 +30,8 @@ public partial class HomeView : UserControl, INavView
 
     public void OnShown()
     {
+        // Shown again without being hidden (a section opened from Home passes through it).
+        OnHidden();
         S.PropertyChanged += OnStateChanged;
         S.ContentChanged += Rebuild;
         S.LibraryChanged += Rebuild;
