@@ -37,8 +37,11 @@ public sealed class Updater
         _timer.Start();
     }
 
-    /// <summary>The running version.</summary>
-    public static Version Current { get; } = typeof(Updater).Assembly.GetName().Version ?? new Version(0, 0);
+    /// <summary>The running version, as major.minor.patch.</summary>
+    public static Version Current { get; } = Three(typeof(Updater).Assembly.GetName().Version ?? new Version(0, 0));
+
+    /// <summary>Versions compare as three numbers: "1.6" and "1.6.0.0" are both 1.6.0.</summary>
+    private static Version Three(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
 
     /// <summary>When this copy was built, in unix seconds; 0 when unknown.</summary>
     public static long BuildStamp { get; } =
@@ -142,7 +145,7 @@ public sealed class Updater
     {
         var r = J.Parse(json);
         string Req(string name) => J.Str(r, name) ?? throw new InvalidDataException($"The release feed has no {name}");
-        return new UpdateRelease(Req("file"), Req("url"), Version.Parse(Req("version")),
+        return new UpdateRelease(Req("file"), Req("url"), Three(Version.Parse(Req("version"))),
             DateTimeOffset.Parse(Req("published"), System.Globalization.CultureInfo.InvariantCulture),
             J.Long(r, "stamp") ?? 0, J.Long(r, "size") ?? 0, Req("sha256"), J.Str(r, "notes") ?? "");
     }

@@ -117,6 +117,17 @@ public class LibraryTests
     }
 
     [Fact]
+    public void ResetKeepsWhatIsNotAPreference()
+    {
+        var s = new Settings { DisclaimerAccepted = true, LastPlaylistId = 7, ParentalPin = "1234", WireGuardConf = "conf", UpdateLastCheck = 99,
+                               AccentColor = 1, BufferPreset = "HIGH", UiScale = "1.3", LockedGroups = ["Adults"] };
+        s.ResetToDefaults();
+        Assert.Equal((true, 7L, "1234", "conf", 99L), (s.DisclaimerAccepted, s.LastPlaylistId, s.ParentalPin, s.WireGuardConf, s.UpdateLastCheck));
+        Assert.Equal((0xFF00E5A0L, "BALANCED", "AUTO"), (s.AccentColor, s.BufferPreset, s.UiScale));
+        Assert.Empty(s.LockedGroups);
+    }
+
+    [Fact]
     public void SeriesRulesArePlanned()
     {
         var now = 1_000_000_000_000L;

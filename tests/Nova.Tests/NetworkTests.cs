@@ -57,10 +57,18 @@ public class NetworkTests
             Assert.Equal(proxy.Port, Http.ActiveProxy!.Port);
             Assert.Equal("via proxy: GET http://media.invalid/list.m3u HTTP/1.1", await Http.GetStringAsync("http://media.invalid/list.m3u", null, default, 10));
 
+            // Settings' "Test" asks the exit-address service through the proxy being tried.
+            var exit = Http.ExitAddressUrl;
+            Http.ExitAddressUrl = "http://exit.invalid/";
+            try { Assert.True(await Http.ProbeAsync(new ProxyConfig(ProxyType.HTTP, "127.0.0.1", proxy.Port, null, null, false))); }
+            finally { Http.ExitAddressUrl = exit; }
+            Assert.Equal("GET http://exit.invalid/ HTTP/1.1", proxy.Seen[^1]);
+            proxy.Seen.Clear();
+
             // Local addresses go direct when the proxy lets them.
             Http.ApplyProxy(new ProxyConfig(ProxyType.HTTP, "127.0.0.1", proxy.Port, null, null, true));
             Assert.Equal("direct", await Http.GetStringAsync(server.Url + "/hello", null, default, 10));
-            Assert.Single(proxy.Seen);
+            Assert.Empty(proxy.Seen);
 
             // The kill switch: nothing goes out, whichever call.
             Http.NetworkBlocked = true;
@@ -76,6 +84,22 @@ public class NetworkTests
         }
         Assert.Null(Http.ActiveProxy);
         Assert.True(await Http.ServerReachableAsync(server.Url + "/missing", 2000));
+    }
+
+    [Fact]
+    public async Task SpeedTest()
+    {
+        var payload = new byte[2_000_000];
+        using var server = new TestServer(async ctx => { ctx.Response.ContentLength64 = payload.Length; await ctx.Response.OutputStream.WriteAsync(payload); });
+        var url = Http.SpeedTestUrl;
+        Http.SpeedTestUrl = server.Url + "/down";
+        try
+        {
+            var r = await Http.SpeedTestAsync();
+            Assert.True(r.DownloadMbps > 0 && r.LatencyMs >= 0);
+        }
+        finally { Http.SpeedTestUrl = url; }
+        Assert.Equal(4, server.Requests.Count);
     }
 
     [Fact]
