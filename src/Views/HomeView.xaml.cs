@@ -119,8 +119,10 @@ public partial class HomeView : UserControl, INavView
 
     private void OnRecent(object sender, RoutedEventArgs e)
     {
-        // Continue watching plays at once; the player resumes where it was left.
-        if ((sender as FrameworkElement)?.Tag is RecentCardItem item) MainWindow.Instance.Play(item.ToChannel());
+        // Continue watching plays at once, the catalogue's channel where it still has it; the
+        // player resumes where it was left.
+        if ((sender as FrameworkElement)?.Tag is RecentCardItem item)
+            MainWindow.Instance.Play(Find(item.Entity.Kind, item.Entity.ChannelId) ?? item.ToChannel());
     }
 
     private void OnFavorite(object sender, RoutedEventArgs e)
