@@ -50,32 +50,28 @@ public static class Img
 
     private static async Task<BitmapSource> LoadAsync(string url)
     {
+        // A picture on this PC is read where it is; only downloads go to the disk cache.
+        if (Uri.TryCreate(url, UriKind.Absolute, out var u) && u.IsFile) return Decode(await File.ReadAllBytesAsync(u.LocalPath));
+
         var file = Path.Combine(AppPaths.ImageCache, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url)))[..32]);
-        byte[] bytes;
         if (DiskCacheEnabled && File.Exists(file))
         {
-            bytes = await File.ReadAllBytesAsync(file);
+            var cached = await File.ReadAllBytesAsync(file);
             File.SetLastWriteTimeUtc(file, DateTime.UtcNow);   // recently used: trimmed last
+            return Decode(cached);
         }
-        else
+        byte[] bytes;
+        var (resp, body) = await Http.OpenStreamAsync(url);
+        using (resp)
+        await using (body)
         {
-            if (Uri.TryCreate(url, UriKind.Absolute, out var u) && u.IsFile) bytes = await File.ReadAllBytesAsync(u.LocalPath);
-            else
-            {
-                var (resp, body) = await Http.OpenStreamAsync(url);
-                using (resp)
-                await using (body)
-                {
-                    using var ms = new MemoryStream();
-                    await body.CopyToAsync(ms);
-                    bytes = ms.ToArray();
-                }
-            }
-            var bmp = Decode(bytes);   // only a picture that decodes is kept
-            if (DiskCacheEnabled) AppPaths.WriteAtomic(file, bytes);
-            return bmp;
+            using var ms = new MemoryStream();
+            await body.CopyToAsync(ms);
+            bytes = ms.ToArray();
         }
-        return Decode(bytes);
+        var bmp = Decode(bytes);   // only a picture that decodes is kept
+        if (DiskCacheEnabled) AppPaths.WriteAtomic(file, bytes);
+        return bmp;
     }
 
     /// <summary>Frozen, so any thread may hand it to the UI; pictures wider than 1280 pixels are

@@ -77,14 +77,27 @@ public partial class HomeView : UserControl, INavView
 
     private void Rebuild()
     {
+        // Each kind's catalogue is indexed by id once per rebuild, not searched once per card.
+        var index = new Dictionary<ContentKind, Dictionary<string, Channel>>();
+        Channel? Known(string kind, string id)
+        {
+            var k = KindOf(kind);
+            if (!index.TryGetValue(k, out var byId))
+            {
+                index[k] = byId = [];
+                foreach (var c in S.ChannelsFor(k)) byId.TryAdd(c.Id, c);
+            }
+            return byId.GetValueOrDefault(id);
+        }
+
         // Hidden and PIN-locked categories stay out of Home, as they do of Search and the guide.
         var recents = S.Recents()
             .Where(r => !S.IsExcluded(r.Group))
             .Take(20)
-            .Select(r => new RecentCardItem(r, Find(r.Kind, r.ChannelId)?.LogoUrl))
+            .Select(r => new RecentCardItem(r, Known(r.Kind, r.ChannelId)?.LogoUrl))
             .ToList();
         var favorites = S.ActivePlaylist is { } p
-            ? S.Store.Favorites(p.Id).Select(f => Find(f.Kind, f.ChannelId) ?? f.ToChannel())
+            ? S.Store.Favorites(p.Id).Select(f => Known(f.Kind, f.ChannelId) ?? f.ToChannel())
                 .Where(c => !S.IsExcluded(c.Group ?? "")).ToList()
             : [];
         Recents.ItemsSource = recents;
@@ -109,8 +122,9 @@ public partial class HomeView : UserControl, INavView
     }
 
     /// <summary>The channel as the catalogue has it now (renamed, new logo), if it still does.</summary>
-    private Channel? Find(string kind, string id) =>
-        S.ChannelsFor(Enum.TryParse<ContentKind>(kind, out var k) ? k : ContentKind.LIVE).FirstOrDefault(c => c.Id == id);
+    private Channel? Find(string kind, string id) => S.ChannelsFor(KindOf(kind)).FirstOrDefault(c => c.Id == id);
+
+    private static ContentKind KindOf(string kind) => Enum.TryParse<ContentKind>(kind, out var k) ? k : ContentKind.LIVE;
 
     private void OnArt(object sender, DependencyPropertyChangedEventArgs e)
     {
