@@ -11,15 +11,12 @@ namespace Nova.Data;
 /// </summary>
 public sealed class XtreamClient : IMediaMetadataSource
 {
+    private const string Refused = "The server refused the username or password";
     private readonly string _base, _user, _pass;
 
     public XtreamClient(string url, string username, string password)
     {
-        var b = url.Trim().TrimEnd('/');
-        // A pasted API or playlist address still names the server.
-        foreach (var tail in new[] { "/player_api.php", "/get.php" })
-            if (b.EndsWith(tail, StringComparison.OrdinalIgnoreCase)) b = b[..^tail.Length];
-        _base = b;
+        _base = url.Trim().TrimEnd('/');
         _user = username.Trim();
         _pass = password.Trim();
     }
@@ -40,18 +37,18 @@ public sealed class XtreamClient : IMediaMetadataSource
         JsonElement root;
         try { root = await ApiAsync("", ct); }
         catch (HttpRequestException e) when (e.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
-        { throw new InvalidOperationException("The server refused the username or password"); }
+        { throw new InvalidOperationException(Refused); }
         catch (JsonException) { throw new InvalidOperationException("That server didn't answer like an Xtream Codes server. Check the URL"); }
         var info = J.Obj(root, "user_info");
         if (info is not { } u || J.Int(u, "auth") == 0)
-            throw new InvalidOperationException("The server refused the username or password");
+            throw new InvalidOperationException(Refused);
         if (J.Str(u, "status") is { } status && !status.Equals("Active", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException($"The account is {status.ToLowerInvariant()}");
     }
 
     public async Task<AccountInfo?> AccountInfoAsync(CancellationToken ct = default)
     {
-        if (J.Obj(await ApiAsync("", ct), "user_info") is not { } u) return null;
+        if (J.Obj(await ApiAsync("", ct), "user_info") is not { } u || J.Int(u, "auth") == 0) return null;
         return new AccountInfo(J.Str(u, "status"), Unix(J.Long(u, "exp_date")), J.Bool(u, "is_trial"),
             J.Int(u, "active_cons"), J.Int(u, "max_connections"), Unix(J.Long(u, "created_at")));
     }
@@ -78,6 +75,7 @@ public sealed class XtreamClient : IMediaMetadataSource
         {
             var categories = ApiAsync(categoriesAction, ct);
             var streams = await ApiAsync(streamsAction, ct);
+            if (J.Obj(streams, "user_info") is { } u && J.Int(u, "auth") == 0) throw new InvalidOperationException(Refused);
             var names = new Dictionary<string, string>();
             try
             {
@@ -159,23 +157,25 @@ public sealed class XtreamClient : IMediaMetadataSource
         var root = await ApiAsync("get_series_info&series_id=" + Uri.EscapeDataString(id), ct);
         var info = J.Obj(root, "info") ?? default;
         var seasons = new SortedDictionary<int, List<Episode>>();
-        // Episodes come keyed by season number: {"1": [...], "2": [...]}.
-        if (J.Obj(root, "episodes") is { } byseason)
-            foreach (var season in byseason.EnumerateObject())
+        // Episodes come keyed by season number, {"1": [...], "2": [...]}, or, when the seasons are
+        // numbered from 0, as a list of season lists; each episode names its own season.
+        var lists = J.Obj(root, "episodes") is { } byseason
+            ? byseason.EnumerateObject().Select(s => (int.TryParse(s.Name, NumberStyles.Integer, CultureInfo.InvariantCulture, out var k) ? k : 0, s.Value))
+            : J.Arr(root, "episodes").Select((l, i) => (i, l));
+        foreach (var (key, season) in lists)
+        {
+            if (season.ValueKind != JsonValueKind.Array) continue;
+            foreach (var e in season.EnumerateArray())
             {
-                if (season.Value.ValueKind != JsonValueKind.Array) continue;
-                int.TryParse(season.Name, NumberStyles.Integer, CultureInfo.InvariantCulture, out var key);
-                foreach (var e in season.Value.EnumerateArray())
-                {
-                    if (J.Str(e, "id") is not { } epId) continue;
-                    var n = J.Int(e, "season") ?? key;
-                    var number = J.Int(e, "episode_num") ?? 0;
-                    var epInfo = J.Obj(e, "info") ?? default;
-                    if (!seasons.TryGetValue(n, out var list)) seasons[n] = list = [];
-                    list.Add(new Episode(epId, J.Str(e, "title") ?? $"Episode {number}", n, number,
-                        J.Str(epInfo, "plot"), J.Int(epInfo, "duration_secs"), J.Str(e, "container_extension")));
-                }
+                if (J.Str(e, "id") is not { } epId) continue;
+                var n = J.Int(e, "season") ?? key;
+                var number = J.Int(e, "episode_num") ?? 0;
+                var epInfo = J.Obj(e, "info") ?? default;
+                if (!seasons.TryGetValue(n, out var list)) seasons[n] = list = [];
+                list.Add(new Episode(epId, J.Str(e, "title") ?? $"Episode {number}", n, number,
+                    J.Str(epInfo, "plot"), J.Int(epInfo, "duration_secs"), J.Str(e, "container_extension")));
             }
+        }
         foreach (var k in seasons.Keys.ToList()) seasons[k] = [.. seasons[k].OrderBy(e => e.Number)];
         return new SeriesInfo(J.Str(info, "name") ?? "Series", J.Str(info, "plot"), J.Str(info, "genre"),
             J.Str(info, "releaseDate") ?? J.Str(info, "release_date"), Rating(info), J.Str(info, "cover"),

@@ -47,9 +47,10 @@ public sealed class AppState : ObservableObject
         // its profile can't be started, the configured proxy (or none) is used instead.
         Tunnel.ProxyChanged += ApplyProxySettings;
         // The handler is attached before the tunnel starts, so the proxy it reports reaches the
-        // HTTP client; the configured proxy is applied directly only when the tunnel isn't brought
-        // up.
-        if (!Settings.WireGuardEnabled || !StartWireGuard()) ApplyProxySettings();
+        // HTTP client; the tunnel names its proxy as soon as it starts, so it is applied at once
+        // and no start-up request goes out directly.
+        if (Settings.WireGuardEnabled) StartWireGuard();
+        ApplyProxySettings();
 
         // The kill switch is evaluated after the proxy is in place, and again whenever it changes,
         // so blocking follows the proxy actually in use.
@@ -715,7 +716,7 @@ public sealed class AppState : ObservableObject
     /// kinds that have it. A plain M3U entry is name, logo and group, nothing more.
     /// </summary>
     public bool SupportsDetail
-        => ActivePlaylist?.Type is SourceType.XTREAM or SourceType.STALKER or SourceType.JELLYFIN;
+        => ActivePlaylist?.Type is SourceType.XTREAM or SourceType.STALKER or SourceType.JELLYFIN or SourceType.PLEX;
 
     /// <summary>
     /// The archived copy of a programme as a playable item, or null if the provider keeps no

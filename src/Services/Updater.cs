@@ -145,9 +145,10 @@ public sealed class Updater
     {
         var r = J.Parse(json);
         string Req(string name) => J.Str(r, name) ?? throw new InvalidDataException($"The release feed has no {name}");
+        long Num(string name) => J.Long(r, name) ?? throw new InvalidDataException($"The release feed has no {name}");
         return new UpdateRelease(Req("file"), Req("url"), Three(Version.Parse(Req("version"))),
             DateTimeOffset.Parse(Req("published"), System.Globalization.CultureInfo.InvariantCulture),
-            J.Long(r, "stamp") ?? 0, J.Long(r, "size") ?? 0, Req("sha256"), J.Str(r, "notes") ?? "");
+            Num("stamp"), Num("size"), Req("sha256"), J.Str(r, "notes") ?? "");
     }
 
     /// <summary>Snoozes the offered release for a day.</summary>

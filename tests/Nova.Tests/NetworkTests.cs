@@ -14,6 +14,8 @@ public class NetworkTests
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
         public List<string> Seen { get; } = [];
+        /// <summary>"user:password" that the proxy asks for, if any.</summary>
+        public string? Login { get; set; }
 
         public FakeProxy()
         {
@@ -32,6 +34,11 @@ public class NetworkTests
                         while (!head.ToString().Contains("\r\n\r\n")) head.Append(Encoding.ASCII.GetString(buf, 0, await s.ReadAsync(buf)));
                         var line = head.ToString().Split("\r\n")[0];
                         lock (Seen) Seen.Add(line);
+                        if (Login != null && !head.ToString().Contains("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(Login))))
+                        {
+                            await s.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"p\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                            continue;
+                        }
                         var body = "via proxy: " + line;
                         await s.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
                     }
@@ -60,9 +67,17 @@ public class NetworkTests
             // Settings' "Test" asks the exit-address service through the proxy being tried.
             var exit = Http.ExitAddressUrl;
             Http.ExitAddressUrl = "http://exit.invalid/";
-            try { Assert.True(await Http.ProbeAsync(new ProxyConfig(ProxyType.HTTP, "127.0.0.1", proxy.Port, null, null, false))); }
-            finally { Http.ExitAddressUrl = exit; }
-            Assert.Equal("GET http://exit.invalid/ HTTP/1.1", proxy.Seen[^1]);
+            try
+            {
+                Assert.True(await Http.ProbeAsync(new ProxyConfig(ProxyType.HTTP, "127.0.0.1", proxy.Port, null, null, false)));
+                Assert.Equal("GET http://exit.invalid/ HTTP/1.1", proxy.Seen[^1]);
+                // A wrong login is the proxy's answer, not its silence.
+                proxy.Login = "alice:right";
+                var refused = await Assert.ThrowsAsync<HttpRequestException>(() => Http.ProbeAsync(new ProxyConfig(ProxyType.HTTP, "127.0.0.1", proxy.Port, "alice", "wrong", false)));
+                Assert.Equal(HttpStatusCode.ProxyAuthenticationRequired, refused.StatusCode);
+                Assert.True(await Http.ProbeAsync(new ProxyConfig(ProxyType.HTTP, "127.0.0.1", proxy.Port, "alice", "right", false)));
+            }
+            finally { Http.ExitAddressUrl = exit; proxy.Login = null; }
             proxy.Seen.Clear();
 
             // Local addresses go direct when the proxy lets them.

@@ -88,6 +88,7 @@ public class SourceTests
             "get_series_categories" => """[{"category_id":"3","category_name":"Drama"}]""",
             "get_series" => """[{"series_id":31,"name":"Show","cover":"http://c/31.jpg","category_id":"3"}]""",
             "get_vod_info" => """{"info":{"plot":"A plot","genre":"Action","releasedate":"2021-10-22","rating":"7.8","duration_secs":9000,"director":"D","cast":"A, B","backdrop_path":["http://b/21.jpg"],"movie_image":"http://p/21.jpg"},"movie_data":{"stream_id":21,"name":"Film"}}""",
+            "get_series_info" when q["series_id"] == "32" => """{"info":{"name":"Zero"},"episodes":[[{"id":"500","episode_num":1,"title":"Special","season":0}],[{"id":"501","episode_num":1,"title":"Pilot","season":1}]]}""",
             "get_series_info" => """{"info":{"name":"Show","plot":"P","cover":"http://c/31.jpg"},"episodes":{"2":[{"id":"402","episode_num":1,"title":"S2 E1","container_extension":"mp4","season":2}],"1":[{"id":"302","episode_num":2,"title":"Second","container_extension":"mkv","season":1},{"id":"301","episode_num":1,"title":"First","container_extension":"mkv","season":1,"info":{"duration_secs":1500}}]}}""",
             _ => """{"user_info":{"auth":1,"status":"Active","exp_date":"1900000000","is_trial":"1","active_cons":"1","max_connections":"2","created_at":"1600000000"}}""",
         });
@@ -102,6 +103,11 @@ public class SourceTests
         var wrong = Playlist(SourceType.XTREAM, server.Url, "user", "guess");
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => repo.VerifyAsync(wrong));
         Assert.Contains("username or password", refused.Message);
+
+        // A password changed on the server after the playlist was added: its lists are refused too.
+        var changed = Playlist(SourceType.XTREAM, server.Url, "user", "old");
+        Assert.Equal(refused.Message, (await Assert.ThrowsAsync<InvalidOperationException>(() => repo.LoadAsync(changed, true))).Message);
+        Assert.Null(await repo.Xtream(changed).AccountInfoAsync());
 
         var p = Playlist(SourceType.XTREAM, server.Url + "/", "user", "secret");
         await repo.VerifyAsync(p);
@@ -127,6 +133,10 @@ public class SourceTests
         Assert.Equal([1, 2], info.Seasons.Keys);
         Assert.Equal(["First", "Second"], info.Seasons[1].Select(e => e.Title));
         Assert.Equal(server.Url + "/series/user/secret/301.mkv", repo.Metadata(p).EpisodeUrl(info.Seasons[1][0]));
+        // Seasons numbered from 0 come as a list of season lists.
+        var specials = await repo.Metadata(p).GetSeriesInfoAsync("32");
+        Assert.Equal([0, 1], specials.Seasons.Keys);
+        Assert.Equal(["Special", "Pilot"], specials.Seasons.Values.Select(l => Assert.Single(l).Title));
         // A series plays from its first episode.
         Assert.Equal(server.Url + "/series/user/secret/301.mkv", await repo.ResolveStreamUrlAsync(p, show.StreamUrl, false));
 

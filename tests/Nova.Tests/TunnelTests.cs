@@ -26,6 +26,9 @@ public class TunnelTests
         try
         {
             tunnel.Start(cfg, bypassLan: false);
+            // Nova never goes out directly while the tunnel connects.
+            Assert.Equal(TunnelState.Connecting, tunnel.State);
+            Assert.NotNull(tunnel.Proxy);
             await Until(() => tunnel.State == TunnelState.Connected);
             Assert.Equal((ProxyType.SOCKS, "127.0.0.1"), (tunnel.Proxy!.Type, tunnel.Proxy.Host));
             Assert.Equal("Connected to vpn.example.com:51820.", tunnel.Status);
