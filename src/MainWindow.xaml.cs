@@ -279,7 +279,7 @@ public partial class MainWindow : Window
 
     // ---- global keys ----
 
-    void OnPreviewKey(object sender, KeyEventArgs e)
+    internal void OnPreviewKey(object sender, KeyEventArgs e)
     {
         // Always — wins even from a text field.
         if (e.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control && S.Content != null)

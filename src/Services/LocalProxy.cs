@@ -295,7 +295,7 @@ public sealed class LocalProxy : IDisposable
                 using var ms = new MemoryStream();
                 await body.CopyToAsync(ms, cts.Token);
                 var text = Encoding.UTF8.GetString(ms.ToArray());
-                var rewritten = Encoding.UTF8.GetBytes(RewriteManifest(text));
+                var rewritten = Encoding.UTF8.GetBytes(RewriteManifest(text, url));
                 head.Append($"Content-Length: {rewritten.Length}\r\nConnection: close\r\n\r\n");
                 await client.WriteAsync(Encoding.Latin1.GetBytes(head.ToString()));
                 await client.WriteAsync(rewritten);
@@ -323,12 +323,15 @@ public sealed class LocalProxy : IDisposable
     }
 
     /// <summary>Every URL the player has to fetch must come back to this proxy. HLS (every
-    /// absolute URL wrapped) and DASH (<c>BaseURL</c> elements and the
+    /// absolute URL wrapped, and every root-relative line or <c>URI="/…"</c> attribute resolved
+    /// against the manifest's own <paramref name="url"/> and wrapped; plain relative ones already
+    /// resolve under the relay) and DASH (<c>BaseURL</c> elements and the
     /// <c>media</c>/<c>initialization</c>/<c>sourceURL</c> attributes).</summary>
-    internal string RewriteManifest(string text)
+    internal string RewriteManifest(string text, Uri url)
     {
         if (text.TrimStart().StartsWith("#EXTM3U", StringComparison.Ordinal))
-            return AbsoluteUrl.Replace(text, m => Wrap(m.Value));
+            return Regex.Replace(AbsoluteUrl.Replace(text, m => Wrap(m.Value)), @"(?m)^/[^\s]*|(?<=URI="")/[^""]*",
+                m => Wrap(new Uri(url, m.Value).ToString()));
         // Absolute URLs in an MPD: BaseURL elements AND media/initialization/sourceURL attributes.
         text = Regex.Replace(text, @"(<BaseURL[^>]*>)\s*(https?://[^<\s]+)\s*(</BaseURL>)",
             m => m.Groups[1].Value + Wrap(m.Groups[2].Value) + m.Groups[3].Value);

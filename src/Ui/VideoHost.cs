@@ -99,6 +99,16 @@ public class VideoHost : Decorator, IDisposable
             Foreground = _owner.Foreground,
             Content = OverlayContent,
         };
+        // Keys pressed on the overlay are the main window's, as if pressed there; closing it
+        // (Alt+F4 after a click on the video) closes the main window instead, and only Dispose
+        // closes the overlay itself.
+        _overlay.PreviewKeyDown += (_, e) => MainWindow.Instance.OnPreviewKey(_owner, e);
+        _overlay.Closing += (_, e) =>
+        {
+            if (_disposed) return;
+            e.Cancel = true;
+            Dispatcher.BeginInvoke(() => { if (!_disposed) _owner?.Close(); });
+        };
         _owner.LocationChanged += OnOwnerChanged;
         _owner.StateChanged += OnOwnerChanged;
         _owner.Closed += OnOwnerClosed;

@@ -72,7 +72,6 @@ namespace Nova.Views
         private Channel _nextUp;
         private int _upNextCount;
         private Point _lastMouse;
-        private Window _overlayWindow;
         private int _tickCount;
         private ReminderEntity _reminder;
         private readonly string _prevTitle;
@@ -122,7 +121,6 @@ namespace Nova.Views
             };
             _secondTimer.Tick += (_, _) => OnSecond();
 
-            Overlay.Loaded += OnOverlayLoaded;
             Overlay.SizeChanged += (_, _) => { if (_aspectMode is 1 or 2) ApplyAspect(_aspectMode); };
             Loaded += OnLoaded;
             MainWindow.Instance.DisplayModeChanged += OnDisplayMode;
@@ -147,19 +145,6 @@ namespace Nova.Views
             for (int i = 0; i < 40 && _mp.Hwnd == IntPtr.Zero && !_disposed; i++) await Task.Delay(25);
             App.Trace($"player hwnd={_mp.Hwnd} overlayWindow={Window.GetWindow(Overlay)?.GetType().Name} overlayVisible={Overlay.IsVisible}");
             if (!_disposed) Play(_channel, initial: true);
-        }
-
-        /// <summary>Keys go to whichever window has keyboard focus. When the player is
-        /// reparented into the mini or fullscreen host, that isn't this page — so the keys
-        /// would fall through to the app behind. We hook the host's preview event as well.</summary>
-        private void OnOverlayLoaded(object sender, RoutedEventArgs e)
-        {
-            var w = Window.GetWindow(Overlay);
-            if (w != null && w != MainWindow.Instance && w != _overlayWindow)
-            {
-                _overlayWindow = w;
-                w.PreviewKeyDown += (_, ke) => { if (HandleKey(ke)) ke.Handled = true; };
-            }
         }
 
         public void OnShown() { }

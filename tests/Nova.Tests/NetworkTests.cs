@@ -102,6 +102,19 @@ public class NetworkTests
     }
 
     [Fact]
+    public void ManifestUrlsComeBackThroughTheRelay()
+    {
+        using var relay = new Nova.Services.LocalProxy(() => null);
+        var r = $"http://127.0.0.1:{relay.Port}/r/http/";
+        var playlist = new Uri("http://tv.example:8080/live/abc/index.m3u8");
+        var text = relay.RewriteManifest("#EXTM3U\n#EXT-X-KEY:METHOD=AES-128,URI=\"/keys/k1\"\n#EXTINF:6,\n/hls/abc/seg1.ts?t=1\n#EXTINF:6,\nseg2.ts\n#EXTINF:6,\nhttp://cdn.example/seg3.ts\n", playlist);
+        Assert.Equal($"#EXTM3U\n#EXT-X-KEY:METHOD=AES-128,URI=\"{r}tv.example:8080/keys/k1\"\n#EXTINF:6,\n{r}tv.example:8080/hls/abc/seg1.ts?t=1\n#EXTINF:6,\nseg2.ts\n#EXTINF:6,\n{r}cdn.example:80/seg3.ts\n", text);
+        // A relative line resolves under the playlist's relay address, at the origin's own path.
+        Assert.Equal("http://tv.example:8080/live/abc/seg2.ts",
+            Nova.Services.LocalProxy.Unwrap(new Uri(new Uri(relay.Wrap(playlist.ToString())), "seg2.ts").PathAndQuery, out _)!.ToString());
+    }
+
+    [Fact]
     public async Task SpeedTest()
     {
         var payload = new byte[2_000_000];
