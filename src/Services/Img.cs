@@ -70,7 +70,9 @@ public static class Img
             bytes = ms.ToArray();
         }
         var bmp = Decode(bytes);   // only a picture that decodes is kept
-        if (DiskCacheEnabled) AppPaths.WriteAtomic(file, bytes);
+        // Two loads of one new address write the same file at once; the one that loses still
+        // shows its picture.
+        if (DiskCacheEnabled) try { AppPaths.WriteAtomic(file, bytes); } catch { }
         return bmp;
     }
 

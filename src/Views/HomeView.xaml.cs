@@ -54,6 +54,7 @@ public partial class HomeView : UserControl, INavView
 
     public bool HandleKey(KeyEventArgs e)
     {
+        if (e.Key == Key.F && Keyboard.Modifiers == ModifierKeys.Control) { MainWindow.Instance.GoSection("search"); return true; }
         if (Keyboard.Modifiers != ModifierKeys.None || VisualHelpers.IsTyping) return false;
         if (e.Key == Key.F5) { S.Refresh(); return true; }
         if (e.Key == Key.G) { MainWindow.Instance.GoSection("guide"); return true; }

@@ -129,7 +129,7 @@ public partial class SearchView : UserControl, INavView
                 {
                     var rank = key.StartsWith(phrase, StringComparison.Ordinal) ? 0
                         : SearchText.AllWordStarts(key, tokens) ? 1 : 2;
-                    hits.Add((ch, rank, onNow, null));
+                    hits.Add((ch, rank, onNow, onNow != null ? "On now · " + onNow.Title : null));
                 }
                 else if (ch.IsLive && ch.EpgId != null && guide.TryGetValue(ch.EpgId, out var programmes))
                 {

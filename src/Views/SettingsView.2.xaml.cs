@@ -472,7 +472,7 @@ namespace Nova.Views
             if (sender == KillSw)
             {
                 S.SetKillSwitch(KillSw.IsChecked == true);
-                if (S.InternetBlocked) S.ShowToast("Kill switch on. Nova's internet is blocked until a proxy is active");
+                if (Http.NetworkBlocked) S.ShowToast("Kill switch on. Nova's internet is blocked until a proxy is active");
             }
             if (hwChanged) S.ShowToast("Hardware decoding change applies the next time you open Nova");
             UpdateStatus();
@@ -1370,6 +1370,7 @@ namespace Nova.Views
             // the settings.
             if (S.Tunnel.State != TunnelState.Off) S.Tunnel.Stop();
             AppState.ApplyAccent(Cfg.AccentColor);
+            MainWindow.Instance.ApplyUiScale();
             S.ApplyProxySettings();
             S.SetKillSwitch(Cfg.BlockWithoutProxy);
             Img.DiskCacheEnabled = Cfg.ImageCachingEnabled;
