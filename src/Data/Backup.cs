@@ -251,12 +251,14 @@ public static class Backup {
         var settings = J.Obj(root, "settings");
         if (settings != null)
         {
-            ApplyPlain(s, Decode(J.Arr(settings.Value, "plain")));
+            var plain = Decode(J.Arr(settings.Value, "plain"));
+            ApplyPlain(s, plain);
             // Runs after ApplyPlain has loaded the backup's value, so the remap turns a source id
             // into this device's id; -1 and 0 are left alone.
             if (s.LastPlaylistId > 0) s.LastPlaylistId = remap(s.LastPlaylistId);
-            // playlist_order is a comma-separated list of playlist ids; numeric entries are remapped.
-            string? order = s.PlaylistOrder;
+            // playlist_order is a comma-separated list of playlist ids; numeric entries are remapped
+            // when the backup carries one, and this device's own order is left as it is otherwise.
+            string? order = plain.GetValueOrDefault("playlist_order") as string;
             // Only numeric entries are remapped and empty entries are dropped; e.g. with map
             // {3→7}, "3,,x" becomes "7,x".
             if (!string.IsNullOrEmpty(order))

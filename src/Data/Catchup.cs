@@ -135,7 +135,7 @@ public static partial class Catchup
             };
         });
 
-    /// <summary>Maps a Y/m/d H/M/S date pattern onto DateTime.ToString formats; other characters are copied as they are.</summary>
+    /// <summary>Maps a Y/m/d H/M/S date pattern (minutes and seconds also as PHP's i/s) onto DateTime.ToString formats; other characters are copied as they are.</summary>
     private static string FormatDate(DateTime u, string pattern)
     {
         var sb = new StringBuilder();
@@ -147,8 +147,8 @@ public static partial class Catchup
             'm' => u.ToString("MM"),
             'd' => u.ToString("dd"),
             'H' => u.ToString("HH"),
-            'M' => u.ToString("mm"),
-            'S' => u.ToString("ss"),
+            'M' or 'i' => u.ToString("mm"),
+            'S' or 's' => u.ToString("ss"),
             _ => c.ToString(),
         });
         return sb.ToString();

@@ -17,7 +17,7 @@ public static partial class EpgNames
     /// Deliberately does NOT strip a bare leading letter run: that would turn the real
     /// channel "E4" into "4".
     /// </summary>
-    [GeneratedRegex(@"^(?:\s*(?:\[[^\]]{1,16}\]|\([^)]{1,16}\)|\|[^|]{1,16}\||[a-z]{2,4}\s*[:|]|[a-z]{2,3}\s+[-–]\s+))+")]
+    [GeneratedRegex(@"^(?:\s*(?:\[[^\]]{1,16}\]|\([^)]{1,16}\)|\|[^|]{1,16}\||[a-z]{2,4}\d*\s*[:|]|[a-z]{2,3}\s+[-–]\s+))+")]
     private static partial Regex PrefixRegex();
 
     [GeneratedRegex(@"\[[^\]]*\]|\([^)]*\)")]

@@ -14,7 +14,7 @@ public sealed partial class EpgRepository
     public static readonly TimeSpan MaxAge = TimeSpan.FromHours(6);
 
     private readonly Dictionary<long, (Dictionary<string, List<Programme>> Guide, DateTime FetchedAt, string Key)> _cache = new();
-    private readonly Dictionary<long, Dictionary<string, string>> _channels = new();   // playlist → source channel id → display name
+    private readonly Dictionary<long, (Dictionary<string, string> Map, string Key)> _channels = new();   // playlist → (source channel id → display name, source key)
 
     /// <summary>
     /// Separators between guide URLs: line breaks, a comma that starts another
@@ -145,7 +145,7 @@ public sealed partial class EpgRepository
 
         // The memory and disk caches are both written under the same key that Cached later checks.
         lock (_cache) _cache[p.Id] = (final, DateTime.UtcNow, key);
-        lock (_channels) _channels[p.Id] = channels;
+        lock (_channels) _channels[p.Id] = (channels, key);
         DiskCache.SaveGuide(p.Id, key, final);
         DiskCache.SaveGuideChannels(p.Id, key, channels);
         return final;
@@ -155,12 +155,12 @@ public sealed partial class EpgRepository
     /// a restart through the disk cache.</summary>
     public IReadOnlyDictionary<string, string> GuideChannels(PlaylistEntity p, string? detectedUrlTvg)
     {
-        // A memory entry is returned without checking the source key, so it can belong to earlier
-        // sources.
-        lock (_channels) if (_channels.TryGetValue(p.Id, out var m)) return m;
-        var disk = DiskCache.LoadGuideChannels(p.Id, SourceKey(p, detectedUrlTvg))
+        // A memory entry for earlier sources is passed over for the disk copy under the current key.
+        string key = SourceKey(p, detectedUrlTvg);
+        lock (_channels) if (_channels.TryGetValue(p.Id, out var m) && m.Key == key) return m.Map;
+        var disk = DiskCache.LoadGuideChannels(p.Id, key)
             ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        lock (_channels) _channels[p.Id] = disk;
+        lock (_channels) _channels[p.Id] = (disk, key);
         return disk;
     }
 

@@ -104,9 +104,9 @@ public static class SeriesScheduler
                     if (skipped.Contains($"{ch.Id}|{p.StartMs}")) continue;
 
                     var desc = p.Description?.Trim();
-                    // A repeat is identified by the rule's key plus the trimmed synopsis. A
-                    // programme with no synopsis is never treated as a repeat.
-                    if (rule.SkipRepeats && !string.IsNullOrEmpty(desc) && !seen.Add((ruleKey, desc!)))
+                    // A repeat is identified by the programme's title key plus the trimmed synopsis,
+                    // as the scheduled entries are. A programme with no synopsis is never treated as a repeat.
+                    if (rule.SkipRepeats && !string.IsNullOrEmpty(desc) && !seen.Add((Key(p.Title), desc!)))
                         continue;
                     // The slot is marked as taken only after every filter has passed, so a later
                     // rule or channel pass cannot plan the same slot.

@@ -224,6 +224,9 @@ public sealed class Settings
                 WindowHeight = WindowHeight,
                 WindowMaximized = WindowMaximized,
                 UpdateLastCheck = UpdateLastCheck,
+                UpdateSkippedStamp = UpdateSkippedStamp,
+                UpdateSnoozedStamp = UpdateSnoozedStamp,
+                UpdateSnoozeUntil = UpdateSnoozeUntil,
                 UpdatePendingStamp = UpdatePendingStamp,
                 UpdatePendingBuild = UpdatePendingBuild,
                 UpdateInstalledStamp = UpdateInstalledStamp

@@ -129,11 +129,12 @@ public sealed partial class StalkerClient
             var cmd = J.Str(ch, "cmd");
             // A channel without a cmd has nothing to pass to create_link, so it is dropped.
             if (cmd == null) continue;
-            var logo = J.Str(ch, "logo");
+            var logo = J.NullIfBlank(J.Str(ch, "logo"));
             // Relative logo names are resolved against the portal's logo folder, e.g. "12.png"
-            // becomes "<base>/stalker_portal/misc/logos/320/12.png".
+            // becomes "<base>/stalker_portal/misc/logos/320/12.png"; a path from the root, against
+            // the portal's host.
             if (logo != null && !logo.StartsWith("http", StringComparison.OrdinalIgnoreCase))
-                logo = _base + "/stalker_portal/misc/logos/320/" + logo;
+                logo = logo.StartsWith('/') ? new Uri(new Uri(_base), logo).ToString() : _base + "/stalker_portal/misc/logos/320/" + logo;
             live.Add(new Channel
             {
                 Id = "stk_" + J.Str(ch, "id"),

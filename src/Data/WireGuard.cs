@@ -108,7 +108,7 @@ public sealed class WireGuardConfig
             // repeats the key — some generators emit one Address/AllowedIPs line per address, so
             // lifting only the first would leave a dual-stack peer IPv6-less without a word.
             current[key] = current.TryGetValue(key, out var prev)
-                && (key == "AllowedIPs" || key == "Address" || key == "DNS")
+                && key.ToLowerInvariant() is "allowedips" or "address" or "dns"
                     ? prev + ", " + value : value;
         }
 

@@ -72,6 +72,7 @@ public static class XmltvParser
             CheckCharacters = false,
             Async = false,                 // sync pulls
             XmlResolver = null,
+            CloseInput = true,             // disposes the gzip stream (and the caller's) with the reader
         };
         // DTDs are ignored and no resolver is set, so external entities are never fetched.
         using var r = XmlReader.Create(xml, settings);
@@ -225,7 +226,8 @@ public static class XmltvParser
             int sign = zone[0] == '-' ? -1 : 1;
             // Colons are removed so "+05:30" and "+0530" both give 330 minutes.
             var z = zone[1..].Replace(":", "");
-            if (z.Length >= 4 && int.TryParse(z[..2], out int zh) && int.TryParse(z[2..4], out int zm))
+            // An offset past the 14 hours a zone can have is malformed, and read as UTC too.
+            if (z.Length >= 4 && int.TryParse(z[..2], out int zh) && int.TryParse(z[2..4], out int zm) && zh * 60 + zm <= 14 * 60)
                 offset = TimeSpan.FromMinutes(sign * (zh * 60 + zm));
         }
         return new DateTimeOffset(dt, offset).ToUnixTimeMilliseconds();

@@ -58,9 +58,12 @@ public sealed class PlaylistContent
             seen.TryGetValue(ch.Id, out int dup);
             seen[ch.Id] = dup + 1;
             // A repeated Id gets the count of earlier copies as its suffix: "a", "a", "a" becomes
-            // "a", "a#1", "a#2". A suffixed Id can still match a later original Id such as a
-            // literal "a#1", which is then kept as is.
-            var c = dup == 0 ? ch : ch with { Id = ch.Id + "#" + dup };
+            // "a", "a#1", "a#2". A suffix already taken is passed over, and the one given is taken
+            // too, so a literal "a#1" before or after still ends up unique.
+            var id = ch.Id;
+            while (dup > 0 && seen.ContainsKey(id = ch.Id + "#" + dup)) seen[ch.Id] = ++dup + 1;
+            if (dup > 0) seen[id] = 1;
+            var c = dup == 0 ? ch : ch with { Id = id };
             // Only live channels get the name key, and only when EpgId is null, empty or
             // whitespace. Channels sharing a name share the key.
             if (live && string.IsNullOrWhiteSpace(c.EpgId))

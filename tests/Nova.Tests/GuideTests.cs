@@ -46,6 +46,8 @@ public class GuideTests
         Assert.Equal("Match", Assert.Single(guide["~name:Sport TV"]).Title);
         Assert.Equal(2, guide.Count);
         Assert.Equal("Sport TV", repo.GuideChannels(p)["sport.feed"]);
+        // A provider tag with a list number before the pipe is no part of the name.
+        Assert.Equal(EpgNames.Normalise("BBC News"), EpgNames.Normalise("UK03| BBC NEWS FHD"));
 
         // Shifted an hour later, the bulletin that ended half an hour ago is on now.
         Assert.Equal("Bulletin", EpgRepository.Now(guide, "news.one")?.Title);
@@ -93,6 +95,7 @@ public class GuideTests
         Assert.Null(Catchup.BuildUrl(Ch("http://h/other/path", "xc"), prog, now));
         Assert.Equal("http://arc/20240305-070000_083000/90/{unknown}",
             Catchup.BuildUrl(Ch("http://h/live", "default", "http://arc/{utc:Ymd-HMS}_{utcend:HMS}/{duration:60}/{unknown}"), prog, now));
+        Assert.Equal("http://arc/20240305070000", Catchup.BuildUrl(Ch("http://h/live", "default", "http://arc/{utc:YmdHis}"), prog, now));
         Assert.Equal($"http://h/live?start={s}&off=180", Catchup.BuildUrl(Ch("http://h/live", null, "?start=${start}&off={offset:60}"), prog, now));
     }
 }

@@ -153,6 +153,10 @@ public class LibraryTests
         var plan = SeriesScheduler.Plan([record], live, guide, [already], now);
         Assert.Equal([-10L], plan.Select(x => (x.StartMs - now) / 60_000));
         Assert.Equal((7L, "a", record.Id), (plan[0].PlaylistId, plan[0].ChannelId, plan[0].RuleId));
+        // A keyword rule knows a story by its programme's title: one an earlier run took on "a" isn't taken again.
+        var keyword = new SeriesRule { Match = SeriesRule.ByKeyword, Title = "chase", ChannelId = "b" };
+        var earlier = new ScheduledRecording { ChannelId = "a", StartMs = now + 120 * 60_000, Title = "The Chase", Description = "Ep 2" };
+        Assert.Equal([-10L, 180L, 200L], SeriesScheduler.Plan([keyword], live, guide, [earlier], now).Select(x => (x.StartMs - now) / 60_000));
 
         // Reminders only for what hasn't started, on any channel, by keyword.
         var alert = new SeriesRule { Action = SeriesRule.Remind, Match = SeriesRule.ByKeyword, Title = "chase the" };

@@ -273,7 +273,7 @@ public class NetworkTests
             [Interface]
             PrivateKey = {Key}
             Address = 10.0.0.2/24
-            Address = fd00::2/64
+            address = fd00::2/64
             DNS = 10.0.0.1, search.lan
             MTU = 1380
 
