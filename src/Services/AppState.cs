@@ -298,6 +298,8 @@ public sealed class AppState : ObservableObject
         _resolved.Clear();
         _episodeQueue = null;
         IsLoading = true;
+        // A refresh of the playlist left behind no longer clears the flag, so it is cleared here.
+        IsRefreshing = false;
         LoadError = null;
         ContentNote = null;
         // Content and guide are cleared before any await, so the previous playlist's channels
@@ -567,6 +569,9 @@ public sealed class AppState : ObservableObject
         if (Settings.LastPlaylistId == p.Id) { Settings.LastPlaylistId = -1; Settings.Save(); }
         if (ActivePlaylist?.Id == p.Id)
         {
+            // Its load or refresh in progress is cancelled, so nothing of it lands afterwards.
+            _loadCts?.Cancel();
+            IsLoading = IsRefreshing = false;
             ActivePlaylist = null;
             SetContent(null);
             Guide = new Dictionary<string, List<Programme>>();
@@ -696,7 +701,8 @@ public sealed class AppState : ObservableObject
                     // Resolved against the playlist captured at the start; failures are ignored,
                     // since the player resolves again on demand.
                     var url = await Repo.ResolveStreamUrlAsync(p, ch.StreamUrl, ch.NeedsStalkerResolve);
-                    _resolved[ch.Id] = (url, DateTime.UtcNow);
+                    // Kept only while its playlist is still the one selected; a switch cleared the cache.
+                    if (ActivePlaylist?.Id == p.Id) _resolved[ch.Id] = (url, DateTime.UtcNow);
                 }
                 catch { }
             });

@@ -221,8 +221,8 @@ public sealed class LocalProxy : IDisposable
                 PooledConnectionLifetime = TimeSpan.FromMinutes(5),
                 MaxConnectionsPerServer = 32
             };
-            // Origins are relayed whatever certificate they present.
-            handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, _) => true;
+            // Origins are relayed only with a certificate the system trusts.
+            handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, errors) => errors == SslPolicyErrors.None;
             if (route is not null && route.Type != ProxyType.NONE)
             {
                 handler.Proxy = new NovaWebProxy(route);
@@ -473,7 +473,11 @@ public sealed class LocalProxy : IDisposable
         var buffer = Marshal.AllocHGlobal(size);
         try
         {
-            if (GetExtendedTcpTable(buffer, ref size, false, 2, 5, 0) != 0) throw new System.ComponentModel.Win32Exception();
+            uint rc;
+            // A connection opened since the sizing call makes the table larger: grow to the size given and ask again.
+            while ((rc = GetExtendedTcpTable(buffer, ref size, false, 2, 5, 0)) == 122 /*ERROR_INSUFFICIENT_BUFFER*/)
+                buffer = Marshal.ReAllocHGlobal(buffer, size);
+            if (rc != 0) throw new System.ComponentModel.Win32Exception((int)rc);
             var rows = Marshal.ReadInt32(buffer);
             var rowSize = Marshal.SizeOf<MIB_TCPROW_OWNER_PID>();
             for (var i = 0; i < rows; i++)

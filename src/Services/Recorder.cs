@@ -221,6 +221,12 @@ public sealed class Recorder
             return;
         }
 
+        if (!Active.Contains(rec))
+        {
+            DisposePlayer(rec); // stopped while the new segment was starting
+            return;
+        }
+
         rec.Reconnecting = false;
         Changed?.Invoke();
     }
