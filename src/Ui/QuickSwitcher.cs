@@ -42,11 +42,11 @@ public sealed class QuickSwitcher : Window
         UiScale.Prepare(this);
 
         var b = main.WindowState == WindowState.Maximized
-                ? SystemParameters.WorkArea
+                ? UiScale.ScreenOf(main)
                 : new Rect(main.Left, main.Top, main.ActualWidth, main.ActualHeight);
-        // Borderless fullscreen owns the whole monitor, so cover the primary screen.
+        // Borderless fullscreen owns the whole monitor, so cover the main window's screen.
         if (main.WindowStyle == WindowStyle.None && main.WindowState == WindowState.Maximized)
-            b = new Rect(0, 0, SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight);
+            b = UiScale.ScreenOf(main, whole: true);
         // The palette covers the whole area worked out above, so the dimmed backdrop lies over the
         // app and takes any click outside the box.
         Left = b.Left; Top = b.Top; Width = b.Width; Height = b.Height;

@@ -33,6 +33,9 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
     private MediaPlayer? _preview;
     private Media? _previewMedia;
     private int _previewToken;
+    private int _playToken;
+    /// <summary>The preview player's background stops, one after another, so its disposal can follow them.</summary>
+    private Task _previewStop = Task.CompletedTask;
 
     public double CardWidth  => _kind == ContentKind.LIVE ? 150 : 146;
     public double CardArtHeight => _kind == ContentKind.LIVE ? 112 : 216;
@@ -102,8 +105,9 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
         _preview = null; _previewMedia = null;
         PreviewVideo.MediaPlayer = null;   // detach the video host first so it can't reference a disposed player
         PreviewVideo.Dispose();
-        // Dispose off the UI thread so a wedged libvlc call can't freeze the app.
-        if (mp != null) Task.Run(() => { try { mp.Stop(); mp.Dispose(); media?.Dispose(); } catch { } });
+        // Dispose off the UI thread so a wedged libvlc call can't freeze the app, after any stop
+        // still running there.
+        if (mp != null) _previewStop.ContinueWith(_ => { try { mp.Stop(); mp.Dispose(); media?.Dispose(); } catch { } }, TaskScheduler.Default);
     }
 
     public bool HandleKey(System.Windows.Input.KeyEventArgs e)
@@ -166,9 +170,9 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
         items.AddRange(counts.Keys.Where(k => !S.IsHidden(k)).OrderBy(k => k, StringComparer.CurrentCultureIgnoreCase)
                              .Select(g => new CategoryItem { Key = g, Label = g, Count = counts[g], Locked = S.IsGroupLocked(g) }));
 
-        // The saved group may since have been hidden or vanished from the playlist; fall back to
-        // All.
-        if (items.All(i => i.Key != _group)) _group = All;
+        // The saved group may since have been hidden or vanished from the playlist, or be locked and
+        // not unlocked in this view; fall back to All.
+        if (items.All(i => i.Key != _group) || S.IsGroupLocked(_group) && !_unlocked.Contains(_group)) _group = All;
         // Repopulating the list isn't a user selection, so SelectionChanged is suppressed while the
         // list and its selected item are set.
         _suppressCategory = true;
@@ -451,9 +455,9 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
             EnableHardwareDecoding = S.Settings.HardwareDecoding,
             EnableMouseInput = false, EnableKeyInput = false,   // never steal input from the grid
         };
-        // The token is read on the libvlc thread when Playing fires. A late event from a channel
-        // that was since replaced or stopped then cannot hide the cover over the newer one.
-        _preview.Playing         += (_, _) => { var t = _previewToken; Dispatcher.BeginInvoke(() => { if (t == _previewToken) { PreviewCover.Visibility = Visibility.Collapsed; PreviewSpinner.Visibility = Visibility.Collapsed; } }); };
+        // The token is the one of the last Play, read on the libvlc thread when Playing fires. A late
+        // event from a channel that was since replaced or stopped then cannot hide the cover over the newer one.
+        _preview.Playing         += (_, _) => { var t = _playToken; Dispatcher.BeginInvoke(() => { if (t == _previewToken) { PreviewCover.Visibility = Visibility.Collapsed; PreviewSpinner.Visibility = Visibility.Collapsed; } }); };
         _preview.EncounteredError += (_, _) => Dispatcher.BeginInvoke(() => PreviewSpinner.Visibility = Visibility.Collapsed);
         PreviewVideo.MediaPlayer = _preview;
     }
@@ -480,13 +484,15 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
             var old = _previewMedia;
             _previewMedia = VlcEngine.NewMedia(url, S.Settings, liveTuning: true);
             var mp = _preview; var media = _previewMedia;
+            _playToken = token;
             // Play runs off the UI thread so a slow libvlc start can't block input. Mute is set
             // again after Play.
             await Task.Run(() => { mp.Play(media); mp.Mute = true; });
             // The previous Media is released only after the player has been handed the new one.
             old?.Dispose();
         }
-        catch { }
+        // A failed lookup or start ends as a player error does.
+        catch { if (token == _previewToken) PreviewSpinner.Visibility = Visibility.Collapsed; }
     }
 
     private void StopPreview()
@@ -498,7 +504,7 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
         PreviewCover.Visibility = Visibility.Visible;
         PreviewSpinner.Visibility = Visibility.Collapsed;
         var mp = _preview;
-        if (mp != null) Task.Run(() => { try { mp.Stop(); } catch { } });
+        if (mp != null) _previewStop = _previewStop.ContinueWith(_ => { try { mp.Stop(); } catch { } }, TaskScheduler.Default);
     }
 
     private void OnPreviewClick(object sender, RoutedEventArgs e)

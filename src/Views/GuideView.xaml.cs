@@ -185,6 +185,7 @@ public partial class GuideView : UserControl, INavView
         // For example, a local time of 14:47 a day back becomes 14:30, and 14:12 becomes 14:00.
         // The window end is not snapped, so the last tick may fall before _endMs.
         var origin = new DateTimeOffset(local.Year, local.Month, local.Day, local.Hour, local.Minute >= 30 ? 30 : 0, 0, local.Offset);
+        var originShiftPx = (origin.ToUnixTimeMilliseconds() - _originMs) / 60000.0 * PxPerMin;
         _originMs = origin.ToUnixTimeMilliseconds();
         _endMs = (now + FutureWindow).ToUnixTimeMilliseconds();
 
@@ -195,10 +196,6 @@ public partial class GuideView : UserControl, INavView
         var needle = SearchText.Tokens(search);
         var nowMs = now.ToUnixTimeMilliseconds();
         LoadMarkers();
-        // Each row's deferred cell builder captures this set. Because LoadMarkers replaces
-        // _reminderSet instead of changing it, later builds of these rows still see the set taken
-        // here.
-        var reminders = _reminderSet;   // snapshot: not touched while we build
 
         // Only channels with programme data, and the chosen filter.
         var visible = channels.Where(c => c.EpgId != null && guide.ContainsKey(c.EpgId) && !S.IsExcluded(c.Group)).ToList();
@@ -224,16 +221,17 @@ public partial class GuideView : UserControl, INavView
             var number = ch.Number;
             // Cells are built lazily by the row, only for the span inside the current window.
             rows.Add(new GuideRow(number, ch, _window, row =>
-                BuildCells(row, guide[ch.EpgId!], nowMs, reminders)));
+                BuildCells(row, guide[ch.EpgId!], nowMs, _reminderSet)));   // read when the row builds, as _recordSet is
         }
         _rows = rows;
 
         // On the first build there is no usable scroll value yet, so the view is placed NowLeadPx
-        // (292.5 px) left of now. After that the current scroll is kept so a rebuild does not
-        // jump. For example, with the origin about 24h back, now sits near 1440 min × 6.5 = 9360
-        // px, so the view lands near 9067.5 px.
-        double viewLeft = _scrolledToNow ? HScroll.Value : Math.Max(0, ((nowMs - _originMs) / 60000.0 * PxPerMin) - NowLeadPx);
+        // (292.5 px) left of now. After that the same time stays in view, the scroll moved back by
+        // however far the origin moved on, so a rebuild does not jump. For example, with the origin
+        // about 24h back, now sits near 1440 min × 6.5 = 9360 px, so the view lands near 9067.5 px.
+        double viewLeft = _scrolledToNow ? Math.Max(0, HScroll.Value - originShiftPx) : Math.Max(0, ((nowMs - _originMs) / 60000.0 * PxPerMin) - NowLeadPx);
         MoveWindow(viewLeft, force: true);
+        if (_scrolledToNow) HScroll.Value = viewLeft;
 
         Rows.ItemsSource = rows;
         ChannelCount.Text = rows.Count == 1 ? "1 channel" : $"{rows.Count} channels";
@@ -611,7 +609,7 @@ public partial class GuideView : UserControl, INavView
         foreach (var row in _rows)
         {
             // Rows that have not projected yet have no cells to update. They read the new sets
-            // when they build, through LoadMarkers on the next Build.
+            // when they build.
             var cells = row.BuiltCells;
             if (cells == null) continue;
             foreach (var cell in cells)

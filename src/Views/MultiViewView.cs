@@ -94,10 +94,11 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
             // The host is detached from its player before disposal so it does not touch a player
             // being torn down on another thread.
             if (host != null) { host.MediaPlayer = null; host.Dispose(); }
-            if (player != null) _ = Task.Run(() =>
+            // It follows the tile's background stops, so the two never run on the player at once.
+            if (player != null) _ = t.Stopping.ContinueWith(_ =>
             {
                 try { player.Stop(); player.Dispose(); media?.Dispose(); } catch { }
-            });
+            }, TaskScheduler.Default);
         }
     }
 
@@ -107,8 +108,9 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
         if (e.Key is >= Key.D1 and <= Key.D4)
         {
             var pick = e.Key - Key.D1;
-            // Number keys beyond the current layout are still consumed, but change nothing.
-            if (pick < _layout) { _active = pick; UpdateAudio(); }
+            // Number keys beyond the current layout, or while one picture is shown on its own, are
+            // still consumed, but change nothing.
+            if (pick < _layout && _solo == null) { _active = pick; UpdateAudio(); }
             return true;
         }
         if (e.Key == Key.F)
@@ -116,7 +118,7 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
             MainWindow.Instance.SetFullscreen(!MainWindow.Instance.IsFullscreen);
             return true;
         }
-        if (e.Key == Key.Escape && _solo != null) { _solo = null; Arrange(); return true; }
+        if (e.Key == Key.Escape && _solo != null) { _solo = null; Arrange(); foreach (var s in Visible()) Start(s); UpdateAudio(); return true; }
         return false;
     }
 
@@ -347,7 +349,7 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
         var p = t.Player;
         // Stop runs in the background so the UI does not wait on the native player; errors are
         // ignored because the tile is being abandoned anyway.
-        if (p != null) _ = Task.Run(() => { try { p.Stop(); } catch { } });
+        if (p != null) t.Stopping = t.Stopping.ContinueWith(_ => { try { p.Stop(); } catch { } }, TaskScheduler.Default);
     }
 
     private void UpdateAudio()
@@ -379,5 +381,6 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
         public Border? Frame;
         public TextBlock? Name, Now, Speaker;
         public int Token;
+        public Task Stopping = Task.CompletedTask;
     }
 }

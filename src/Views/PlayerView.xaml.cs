@@ -207,7 +207,7 @@ namespace Nova.Views
                     _mp.SetAdjustFloat(VideoAdjustOption.Saturation, _saturation);
                 }
                 _mp.SetAudioDelay(_audioDelayUs);
-                if (_spuDelayUs != 0) _mp.SetSpuDelay(_spuDelayUs);
+                _mp.SetSpuDelay(_spuDelayUs);
                 if (_eqPreset >= 0)
                 {
                     using var eq = new Equalizer((uint)_eqPreset);

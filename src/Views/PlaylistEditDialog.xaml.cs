@@ -40,7 +40,7 @@ public partial class PlaylistEditDialog : Window
         Owner = main;
         if (main.WindowState == WindowState.Maximized)
         {
-            var work = SystemParameters.WorkArea;
+            var work = UiScale.ScreenOf(main);
             Left = work.Left; Top = work.Top; Width = work.Width; Height = work.Height;
         }
         else
@@ -77,7 +77,7 @@ public partial class PlaylistEditDialog : Window
             RefBox.Text = editing.HttpReferrer ?? "";
             // older records stored the chosen URL in `Url`; split it back out
             JfRemoteBox.Text = editing.JellyfinRemoteUrl
-                ?? (editing.Type == SourceType.JELLYFIN ? editing.Url : "");
+                ?? (editing.Type == SourceType.JELLYFIN && editing.Url != editing.JellyfinLocalUrl ? editing.Url : "");
             JfLocalBox.Text = editing.JellyfinLocalUrl ?? "";
             // Minutes are shown as hours with up to two decimals, e.g. 90 becomes "1.5" and -15
             // becomes "-0.25"; zero shows an empty box.

@@ -134,7 +134,7 @@ public partial class SeriesView : UserControl, INavView
 
     private void Refresh()
     {
-        if (_info == null) return;
+        if (_info == null) { UpdateFav(); return; }
         var progress = S.EpisodeProgress(_items.Select(i => i.Episode));
         foreach (var item in _items)
         {
