@@ -34,7 +34,7 @@ public static class BackupFinder
     {
         var id = c.EpgId;
         // The prefix check is ordinal and case-sensitive.
-        return string.IsNullOrEmpty(id) || id.StartsWith("~name:", StringComparison.Ordinal)
+        return string.IsNullOrEmpty(id) || id.StartsWith(PlaylistContent.NameKeyPrefix, StringComparison.Ordinal)
             ? null
             : id;
     }

@@ -246,7 +246,7 @@ public static class DiskCache
         WriteS(w, c.LogoUrl); w.Write(c.Group);
         // Save the real EPG id, never the provisional name key — a later gsub
         // rename must be able to upgrade this channel and have it stick.
-        WriteS(w, c.EpgId?.StartsWith("~name:", StringComparison.Ordinal) == true ? null : c.EpgId);
+        WriteS(w, c.EpgId?.StartsWith(PlaylistContent.NameKeyPrefix, StringComparison.Ordinal) == true ? null : c.EpgId);
         w.Write((byte)c.Kind);
         // Bit 1 is NeedsStalkerResolve and bit 2 is Archive. ReadChannel decodes the same bits, so
         // both sides must change together.

@@ -79,7 +79,7 @@ public sealed partial class EpgRepository
             var id = c.EpgId;
             if (id is not { Length: > 0 }) continue;
             // Ids stamped "~name:" are not guide ids; such channels match by name only.
-            var stated = id.StartsWith("~name:", StringComparison.Ordinal) ? null : id;
+            var stated = id.StartsWith(PlaylistContent.NameKeyPrefix, StringComparison.Ordinal) ? null : id;
             if (stated != null) keepIds.Add(stated);
             var names = new[] { EpgNames.Normalise(c.Name), stated != null ? EpgNames.Normalise(EpgNames.IdStem(stated)) : "" };
             // Keys shorter than two characters are dropped because they would match too many

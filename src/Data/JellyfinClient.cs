@@ -78,8 +78,8 @@ public sealed class JellyfinClient : IMediaMetadataSource
 
     private async Task<JsonElement> GetJsonAsync(string path, CancellationToken ct)
     {
-        var base_ = await BaseAsync();
-        var text = await Http.GetStringAsync(base_ + path, Authed(), ct, 90);
+        var baseUrl = await BaseAsync();
+        var text = await Http.GetStringAsync(baseUrl + path, Authed(), ct, 90);
         return J.Parse(text);
     }
 

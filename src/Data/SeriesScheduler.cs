@@ -36,7 +36,7 @@ public static class SeriesScheduler
 
     public static bool Matches(SeriesRule rule, string title)
     {
-        if (rule.Match == "KEYWORD")
+        if (rule.Match == SeriesRule.ByKeyword)
         {
             // Every word must be present, in any order: "news bbc" finds "BBC News".
             // Whole-word comparison stops "sport" turning up in "Disports".
@@ -79,7 +79,7 @@ public static class SeriesScheduler
             .Select(s => (Key: Key(s.Title), Desc: s.Description!.Trim()))
             .ToHashSet();
 
-        foreach (var rule in rules.Where(r => r.Action == "RECORD"))
+        foreach (var rule in rules.Where(r => r.Action == SeriesRule.Record))
         {
             var ruleKey = Key(rule.Title);
             // A RECORD rule whose title normalises to nothing is skipped.
@@ -144,7 +144,7 @@ public static class SeriesScheduler
         var have = existing.Select(r => (r.ChannelId, r.StartMs)).ToHashSet();
         var horizon = nowMs + (long)Horizon.TotalMilliseconds;
 
-        foreach (var rule in rules.Where(r => r.Action == "REMIND"))
+        foreach (var rule in rules.Where(r => r.Action == SeriesRule.Remind))
         {
             var skipped = rule.Skipped.ToHashSet();
             foreach (var ch in live)

@@ -71,14 +71,14 @@ public static partial class TmdbClient
         string? trailer = Str(Arr(Obj(d, "videos") ?? default, "results")
             .FirstOrDefault(v => Str(v, "site") == "YouTube" && Str(v, "type") == "Trailer"), "key");
         var related = Arr(Obj(d, "recommendations") ?? default, "results").Take(12)
-            .Select(r => (Str(r, "title") ?? Str(r, "name")) is { } t ? (TmdbRec?)new TmdbRec(t, PosterUrl(Str(r, "poster_path"))) : null)
+            .Select(r => (Str(r, "title") ?? Str(r, "name")) is { } t ? new TmdbRec(t, PosterUrl(Str(r, "poster_path"))) : null)
             .OfType<TmdbRec>()
             .ToList();
 
         // Movies give "runtime"; series give an "episode_run_time" array, whose first positive
         // entry is used. Zero or missing in both gives null.
         int? runtime = Int(d, "runtime") is > 0 and var rt ? rt
-            : Arr(d, "episode_run_time").Select(x => x.ValueKind == System.Text.Json.JsonValueKind.Number ? x.GetInt32() : 0).FirstOrDefault(x => x > 0) is > 0 and var r2 ? r2 : (int?)null;
+            : Arr(d, "episode_run_time").Select(x => x.ValueKind == System.Text.Json.JsonValueKind.Number ? x.GetInt32() : 0).FirstOrDefault(x => x > 0) is > 0 and var r2 ? r2 : null;
 
         string? released = Str(d, "release_date") ?? Str(d, "first_air_date");
         return new TmdbInfo(

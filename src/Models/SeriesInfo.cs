@@ -10,7 +10,7 @@ namespace Nova.Models
     /// Seasons is a SortedDictionary keyed by season number, so enumeration always yields seasons
     /// in ascending order regardless of insertion order.
     /// </summary>
-    public sealed record SeriesInfo(string Name, string? Plot, string? Genre, string? ReleaseDate, string? Rating, string? Cover, string? Backdrop, System.Collections.Generic.SortedDictionary<int, List<Episode>> Seasons);
+    public sealed record SeriesInfo(string Name, string? Plot, string? Genre, string? ReleaseDate, string? Rating, string? Cover, string? Backdrop, SortedDictionary<int, List<Episode>> Seasons);
 
     /// <summary>
     /// Rating and Year stay nullable, so a missing value is kept distinct from zero.
