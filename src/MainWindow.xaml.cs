@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Media.Animation;
 using Nova.Models;
 using Nova.Services;
 using Nova.Ui;
@@ -19,7 +20,7 @@ public partial class MainWindow : Window
 
     readonly Stack<FrameworkElement> _stack = new();
 
-    Models.ReminderEntity? _pendingReminder;
+    ReminderEntity? _pendingReminder;
     System.Windows.Threading.DispatcherTimer _switchTimer = new() { Interval = TimeSpan.FromSeconds(1) };
 
     WindowState _prevState;
@@ -395,18 +396,18 @@ public partial class MainWindow : Window
         ToastText.Text = msg;
         // Opacity rises 0→1 over 180 ms, holds until 2.8 s, then fades to 0 by 3.2 s. A new toast
         // simply restarts the storyboard.
-        var anim = new System.Windows.Media.Animation.Storyboard();
-        var fade = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames();
-        fade.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(1, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(180))));
-        fade.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(1, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(2800))));
-        fade.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(0, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(3200))));
-        System.Windows.Media.Animation.Storyboard.SetTarget(fade, ToastHost);
-        System.Windows.Media.Animation.Storyboard.SetTargetProperty(fade, new PropertyPath(OpacityProperty));
+        var anim = new Storyboard();
+        var fade = new DoubleAnimationUsingKeyFrames();
+        fade.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(180))));
+        fade.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(2800))));
+        fade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(3200))));
+        Storyboard.SetTarget(fade, ToastHost);
+        Storyboard.SetTargetProperty(fade, new PropertyPath(OpacityProperty));
         anim.Children.Add(fade);
         anim.Begin();
     }
 
-    void ShowReminder(Models.ReminderEntity r, bool startingNow)
+    void ShowReminder(ReminderEntity r, bool startingNow)
     {
         // A countdown from an earlier reminder is stopped first, so it can never switch to a
         // reminder that has since been replaced.
@@ -541,7 +542,7 @@ public partial class MainWindow : Window
     void OnUpdateNow(object sender, RoutedEventArgs e) { UpdateBanner.Visibility = Visibility.Collapsed; S.Updater.StartUpdate(); }
 
 
-    public void WatchReminder(Models.ReminderEntity r)
+    public void WatchReminder(ReminderEntity r)
     {
         // Watch means watch — if it's already what's on, the banner has done its job.
         if (Current is PlayerView play && play.Playing.Id == r.ChannelId && play.Playing.IsLive) return;

@@ -22,12 +22,12 @@ namespace Nova.Services;
 /// </summary>
 public sealed class AppState : ObservableObject
 {
-    private readonly System.Windows.Threading.Dispatcher _ui;
+    private readonly Dispatcher _ui;
     private readonly DispatcherTimer _reminderTimer;
 
     public Settings Settings { get; }
     public Store Store { get; }
-    public Data.Repository Repo { get; }
+    public Repository Repo { get; }
     public Downloads Downloads { get; }
     public Recorder Recorder { get; }
     public Updater Updater { get; }
@@ -37,7 +37,7 @@ public sealed class AppState : ObservableObject
         _ui = Application.Current.Dispatcher;
         Settings = Settings.Load();
         Store = Store.Load();
-        Repo = new Data.Repository(Settings);
+        Repo = new Repository(Settings);
         Downloads = new Downloads(this);
         Recorder = new Recorder(this);
         Img.DiskCacheEnabled = Settings.ImageCachingEnabled;
@@ -478,7 +478,7 @@ public sealed class AppState : ObservableObject
                     haveGuide = c.Guide.Count > 0;
                     // A disk copy younger than `EpgRepository.MaxAge` is final; the network is not
                     // used.
-                    if (DateTime.UtcNow - c.At < Data.EpgRepository.MaxAge) return;
+                    if (DateTime.UtcNow - c.At < EpgRepository.MaxAge) return;
                 }
             }
             // The loading indicator appears only when there is no guide at all to show meanwhile.
@@ -864,7 +864,7 @@ public sealed class AppState : ObservableObject
     {
         if (ActivePlaylist is not { } p) return null;
         return Store.SeriesRules(p.Id).FirstOrDefault(r =>
-            r.Action == action && r.Match == "TITLE"
+            r.Action == action && r.Match == SeriesRule.ByTitle
             && SeriesScheduler.Matches(r, prog.Title)
             && (r.ChannelId is null || r.ChannelId == ch.Id));
     }
@@ -872,14 +872,14 @@ public sealed class AppState : ObservableObject
     public void ToggleRemindRule(Channel ch, Programme prog)
     {
         if (ActivePlaylist is not { } p) return;
-        var rule = RuleFor(ch, prog, "REMIND");
+        var rule = RuleFor(ch, prog, SeriesRule.Remind);
         if (rule is not null)
         {
             RemoveRule(rule);
             ShowToast("No more reminders for " + rule.Title);
             return;
         }
-        var r = new SeriesRule { PlaylistId = p.Id, Action = "REMIND", Title = prog.Title, ChannelId = ch.Id, ChannelName = ch.Name };
+        var r = new SeriesRule { PlaylistId = p.Id, Action = SeriesRule.Remind, Title = prog.Title, ChannelId = ch.Id, ChannelName = ch.Name };
         Store.AddSeriesRule(r);
         var upcoming = ApplySeriesRules(r.Id);
         ShowToast($"⏰ Nova will remind you of every episode of {prog.Title} on {ch.Name}" + (upcoming > 0 ? $" ({upcoming} so far)" : ""));
@@ -890,7 +890,7 @@ public sealed class AppState : ObservableObject
     {
         // Text with no search tokens creates no rule.
         if (ActivePlaylist is not { } p || SearchText.Tokens(words).Length == 0) return 0;
-        var r = new SeriesRule { PlaylistId = p.Id, Action = "REMIND", Match = "KEYWORD",
+        var r = new SeriesRule { PlaylistId = p.Id, Action = SeriesRule.Remind, Match = SeriesRule.ByKeyword,
                                  Title = words.Trim(), ChannelId = null, ChannelName = "any channel" };
         Store.AddSeriesRule(r);
         return ApplySeriesRules(r.Id);
@@ -1146,7 +1146,7 @@ public sealed class AppState : ObservableObject
 
     /// <summary>The rule that would cover this programme, if one exists: the button's on/off state.</summary>
     public SeriesRule? SeriesRuleFor(Channel ch, Programme prog)
-        => RuleFor(ch, prog, "RECORD");
+        => RuleFor(ch, prog, SeriesRule.Record);
 
     public void ToggleSeriesRule(Channel ch, Programme prog)
     {
@@ -1184,8 +1184,7 @@ public sealed class AppState : ObservableObject
         {
             var cached = await Task.Run(() => Repo.Cached(p));
             if (cached?.Content is not { } content) continue;
-            var chList = content.Live;
-            if (Data.BackupFinder.Find(ch, chList) is { } backup) return (p, backup);
+            if (BackupFinder.Find(ch, content.Live) is { } backup) return (p, backup);
         }
         return null;
     }

@@ -81,7 +81,7 @@ public sealed class Recorder
     public async Task<ActiveRecording?> StartAsync(PlaylistEntity playlist, string channelName, string rawUrl,
         bool needsStalker, string title, DateTime? until, string? id = null)
     {
-        if (Nova.Data.Http.NetworkBlocked)
+        if (Http.NetworkBlocked)
         {
             _app.ShowToast("Can't record: the kill switch is blocking the internet");
             return null;
@@ -138,11 +138,11 @@ public sealed class Recorder
     private async Task StartSegmentAsync(ActiveRecording rec, bool append)
     {
         // Stalker links only work for a short time, so resolve them when recording starts, not when it was scheduled.
-        var url = await Task.Run(() => _app.Repo.ResolveStreamUrlAsync(rec.Playlist!, rec.RawUrl!, rec.NeedsStalker, CancellationToken.None));
+        var url = await Task.Run(() => _app.Repo.ResolveStreamUrlAsync(rec.Playlist!, rec.RawUrl, rec.NeedsStalker, CancellationToken.None));
         var media = VlcEngine.NewMedia(url, _app.Settings, true);
         // Quotes are stripped from the path because they would end the dst value inside the sout
         // string early.
-        media.AddOption($":sout=#std{{access=file,mux=ts,dst=\"{rec.FilePath!.Replace("\"", "")}\"}}");
+        media.AddOption($":sout=#std{{access=file,mux=ts,dst=\"{rec.FilePath.Replace("\"", "")}\"}}");
         media.AddOption(":sout-keep");
         media.AddOption(":sout-all");
         if (append)
