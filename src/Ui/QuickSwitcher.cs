@@ -56,7 +56,7 @@ public sealed class QuickSwitcher : Window
         // One row: the search glyph as a leading icon INSIDE the field, the hint in the footer.
         var box = new Grid();
         box.Children.Add(_box);
-        box.Children.Add(new TextBlock {Text = "\uE721", Style = (Style)FindResource("Nova.Icon"), FontSize = 17,
+        box.Children.Add(new TextBlock {Text = G.Search, Style = (Style)FindResource("Nova.Icon"), FontSize = 17,
             HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(15, 0, 0, 0), IsHitTestVisible = false});
 
         var panel = new StackPanel();
@@ -159,18 +159,18 @@ public sealed class QuickSwitcher : Window
         var mw = MainWindow.Instance;
         return
         [
-            new("Home", "Screen", "\uE7F4", () => mw.GoSection("home")),
-            new("Live TV", "Screen", "\uE7F4", () => mw.GoSection("live")),
-            new("Movies", "Screen", "\uE8B2", () => mw.GoSection("movies")),
-            new("Series", "Screen", "\uE8F1", () => mw.GoSection("series")),
-            new("TV guide", "Screen", "\uE787", () => mw.GoSection("guide")),
+            new("Home", "Screen", G.Tv, () => mw.GoSection("home")),
+            new("Live TV", "Screen", G.Tv, () => mw.GoSection("live")),
+            new("Movies", "Screen", G.Movie, () => mw.GoSection("movies")),
+            new("Series", "Screen", G.Series, () => mw.GoSection("series")),
+            new("TV guide", "Screen", G.Guide, () => mw.GoSection("guide")),
             new("Multi-view", "Screen", "\uE80A", () => mw.GoSection("multiview")),
             new("Recordings", "Screen", "\uE7C8", () => mw.GoSection("recordings")),
-            new("Search", "Screen", "\uE721", () => mw.GoSection("search")),
-            new("Settings", "Screen", "\uE713", () => mw.GoSection("settings")),
-            new("Switch playlist", "Screen", "\uE8AB", () => mw.GoSection("playlists")),
-            new("Reload playlist", "Action", "\uE72C", () => App.State.Refresh()),
-            new("Full screen", "Action", "\uE740", () => mw.SetFullscreen(!mw.IsFullscreen)),
+            new("Search", "Screen", G.Search, () => mw.GoSection("search")),
+            new("Settings", "Screen", G.Settings, () => mw.GoSection("settings")),
+            new("Switch playlist", "Screen", G.Swap, () => mw.GoSection("playlists")),
+            new("Reload playlist", "Action", G.Refresh, () => App.State.Refresh()),
+            new("Full screen", "Action", G.FullScreen, () => mw.SetFullscreen(!mw.IsFullscreen)),
         ];
     }
 
@@ -189,9 +189,9 @@ public sealed class QuickSwitcher : Window
                 // A recent whose Kind does not parse is looked up among live channels. If the
                 // playlist no longer holds it, the stored recent is turned into a channel so it
                 // can still be opened.
-                var ch = s.ChannelsFor(Enum.TryParse<Models.ContentKind>(r.Kind, out var k) ? k : Models.ContentKind.LIVE)
+                var ch = s.ChannelsFor(Enum.TryParse<ContentKind>(r.Kind, out var k) ? k : ContentKind.LIVE)
                          .FirstOrDefault(c => c.Id == r.ChannelId) ?? r.ToChannel();
-                results.Add(new Entry(ch.Name, "Recently watched", "\uE81C",
+                results.Add(new Entry(ch.Name, "Recently watched", G.History,
                     () => MainWindow.Instance.OpenContent(ch)));
             }
         }
@@ -209,7 +209,7 @@ public sealed class QuickSwitcher : Window
             if (playlist is not null)
             {
                 var guide = s.Guide;    // read ONCE off the playlist, not once per channel
-                void Add(IEnumerable<Models.Channel> list, string kind)
+                void Add(IEnumerable<Channel> list, string kind)
                 {
                     foreach (var c in list)
                     {
@@ -240,7 +240,7 @@ public sealed class QuickSwitcher : Window
                         // built for.
                         var channel = c;
                         results.Add(new Entry(c.Name, sub,
-                            c.Kind == Models.ContentKind.LIVE ? "\uE7F4" : c.Kind == Models.ContentKind.MOVIE ? "\uE8B2" : "\uE8F1",
+                            c.Kind == ContentKind.LIVE ? G.Tv : c.Kind == ContentKind.MOVIE ? G.Movie : G.Series,
                             () => MainWindow.Instance.OpenContent(channel), rank));
                     }
                 }

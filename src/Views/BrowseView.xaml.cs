@@ -329,7 +329,7 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
     private void UpdateViewToggle()
     {
         // The button shows the icon of the view it switches to.
-        ViewToggle.Content = _grid ? "\uE8FD" : "\uF0E2";   // list : grid
+        ViewToggle.Content = _grid ? G.List : G.Grid;
         ViewToggle.ToolTip = _grid ? "List view" : "Grid view";
     }
 

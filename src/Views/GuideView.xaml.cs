@@ -702,7 +702,7 @@ public partial class GuideView : UserControl, INavView
         // The panel needs both the saved setting and a focused cell. With no focus, the toggle is
         // disabled as well.
         Panel.Visibility = S.Settings.GuidePreviewExpanded && _focused != null ? Visibility.Visible : Visibility.Collapsed;
-        PanelToggle.Content = S.Settings.GuidePreviewExpanded ? "\uE70E" : "\uE70D";
+        PanelToggle.Content = S.Settings.GuidePreviewExpanded ? G.Up : G.Down;
         PanelToggle.IsEnabled = _focused != null;
     }
 

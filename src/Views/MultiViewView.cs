@@ -193,7 +193,7 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
                         VerticalAlignment = System.Windows.VerticalAlignment.Center,
                         Children =
                         {
-                            new TextBlock { Text = "\uE710", Style = (Style)FindResource("Nova.Icon"), FontSize = 30, Foreground = (Brush)FindResource("Nova.Accent") },
+                            new TextBlock { Text = G.Add, Style = (Style)FindResource("Nova.Icon"), FontSize = 30, Foreground = (Brush)FindResource("Nova.Accent") },
                             new TextBlock { Text = "Add a channel", FontFamily = (System.Windows.Media.FontFamily)FindResource("Nova.Display"), FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Center },
                         },
                     },
@@ -232,7 +232,7 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
         t.Frame = new Border { BorderThickness = new Thickness(3), BorderBrush = Brushes.Transparent };
         t.Frame.IsHitTestVisible = false;
 
-        t.Speaker = new TextBlock { Text = "\uE767", Style = (Style)FindResource("Nova.Icon"), FontSize = 18, Foreground = (Brush)FindResource("Nova.Accent"), Margin = new Thickness(0, 0, 10, 0) };
+        t.Speaker = new TextBlock { Text = G.Volume, Style = (Style)FindResource("Nova.Icon"), FontSize = 18, Foreground = (Brush)FindResource("Nova.Accent"), Margin = new Thickness(0, 0, 10, 0) };
         DockPanel.SetDock(t.Speaker, Dock.Left);
         var number = new TextBlock { Text = t.Channel.Number.ToString(), Style = (Style)FindResource("Nova.Number"), FontSize = 28, Margin = new Thickness(0, 0, 12, 0) };
         DockPanel.SetDock(number, Dock.Left);
@@ -263,9 +263,9 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
             b.Click += (_, _) => a();
             return b;
         }
-        controls.Children.Add(Ctrl("\uE8AB", "Change channel", () => Pick(t)));
-        controls.Children.Add(Ctrl("\uE740", "Watch on its own", () => { if (t.Channel is { } c) MainWindow.Instance.Play(c); }));
-        controls.Children.Add(Ctrl("\uE711", "Remove", () => { StopTile(t); t.Channel = null; Save(); Arrange(); UpdateAudio(); }));
+        controls.Children.Add(Ctrl(G.Swap, "Change channel", () => Pick(t)));
+        controls.Children.Add(Ctrl(G.FullScreen, "Watch on its own", () => { if (t.Channel is { } c) MainWindow.Instance.Play(c); }));
+        controls.Children.Add(Ctrl(G.Close, "Remove", () => { StopTile(t); t.Channel = null; Save(); Arrange(); UpdateAudio(); }));
         glass.Children.Add(controls);
         glass.Children.Add(t.Frame);
         t.Host.OverlayContent = glass;

@@ -993,7 +993,7 @@ namespace Nova.Views
             TopSub.Text = (_channel.Id.Contains("_cu_") ? "Catch-up" : _channel.Group)
                 + (_backup is { } bk ? $"  ·  playing from {bk.Item1.Name} (backup)" : "");
             Img.SetUrl(TopLogo, _channel.LogoUrl);
-            FavBtn.Content = S.IsFavorite(_channel) ? "\uE735" : "\uE734";   // Fav / FavOutline
+            FavBtn.Content = S.IsFavorite(_channel) ? G.Star : G.StarOutline;
             FavBtn.Foreground = S.IsFavorite(_channel) ? (Brush)FindResource("Nova.Amber") : Brushes.White;
             FavBtn.Visibility = _channel.Id.Contains("_cu_") ? Visibility.Collapsed : Visibility.Visible;
 
@@ -1049,8 +1049,8 @@ namespace Nova.Views
 
         private void UpdatePlayButton(bool playing)
         {
-            PlayBtn.Content = playing ? "\uE769" : "\uE768";   // Pause / Play
-            MiniPlay.Content = playing ? "\uE769" : "\uE768";
+            PlayBtn.Content = playing ? G.Pause : G.Play;
+            MiniPlay.Content = playing ? G.Pause : G.Play;
         }
 
         // ---- Control auto-hide --------------------------------------------
@@ -1092,7 +1092,7 @@ namespace Nova.Views
         private void OnDisplayMode()
         {
             var w = MainWindow.Instance;
-            FsBtn.Content = w.IsFullscreen ? "\uE73F" : "\uE740";
+            FsBtn.Content = w.IsFullscreen ? G.ExitFullScreen : G.FullScreen;
             if (w.IsMini)
             {
                 Controls.Visibility = InfoBanner.Visibility = StatsPanel.Visibility = MenuPanel.Visibility = Drawer.Visibility = Visibility.Collapsed;
@@ -1459,13 +1459,13 @@ namespace Nova.Views
         {
             _muted = !_muted;
             _mp.Mute = _muted;
-            MuteBtn.Content = _muted ? "\uE74F" : "\uE767";   // VolumeMute / VolumeNormal
+            MuteBtn.Content = _muted ? G.Mute : G.Volume;
             ShowVolumeOsd();
         }
 
         private void ShowVolumeOsd()
         {
-            VolumeOsdIcon.Text = _muted || VolumeSlider.Value == 0 ? "\uE74F" : "\uE767";
+            VolumeOsdIcon.Text = _muted || VolumeSlider.Value == 0 ? G.Mute : G.Volume;
             VolumeOsdText.Text = _muted ? "Muted" : $"{(int)VolumeSlider.Value}%";
             VolumeOsd.Visibility = Visibility.Visible;
             _osdTimer.Stop(); _osdTimer.Start();
@@ -1584,7 +1584,7 @@ namespace Nova.Views
                         {
                             Children =
                             {
-                                new TextBlock { Text = selected ? "\uE73E" : "", Style = (Style)FindResource("Nova.Icon"),
+                                new TextBlock { Text = selected ? G.Check : "", Style = (Style)FindResource("Nova.Icon"),
                                     FontSize = 13, Foreground = (Brush)FindResource("Nova.Accent"), Width = 22,
                                     HorizontalAlignment = HorizontalAlignment.Left },
                                 new TextBlock { Text = label, Foreground = Brushes.White, FontSize = 13,

@@ -343,28 +343,28 @@ public partial class PlaylistEditDialog : Window
 /// <summary>Display wrapper used by the playlist manage screen.</summary>
 public sealed class PlaylistCard : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    public PlaylistCard(Models.PlaylistEntity p) => Entity = p;
-    public Models.PlaylistEntity Entity { get; }
+    public PlaylistCard(PlaylistEntity p) => Entity = p;
+    public PlaylistEntity Entity { get; }
     public string Name => Entity.Name;
     public string TypeLabel => Entity.Type switch
     {
-        Models.SourceType.M3U_URL => "M3U link",
-        Models.SourceType.M3U_FILE => "M3U file",
-        Models.SourceType.XTREAM => "Xtream Codes",
-        Models.SourceType.STALKER => "Stalker portal",
-        Models.SourceType.JELLYFIN => "Jellyfin",
-        Models.SourceType.PLEX => "Plex",
+        SourceType.M3U_URL => "M3U link",
+        SourceType.M3U_FILE => "M3U file",
+        SourceType.XTREAM => "Xtream Codes",
+        SourceType.STALKER => "Stalker portal",
+        SourceType.JELLYFIN => "Jellyfin",
+        SourceType.PLEX => "Plex",
         _ => "",
     };
     public string Glyph => Entity.Type switch
     {
-        Models.SourceType.M3U_URL => "\uE71B",
-        Models.SourceType.M3U_FILE => "\uE8B7",
-        Models.SourceType.XTREAM => "\uE7F4",
-        Models.SourceType.STALKER => "\uE968",
-        Models.SourceType.JELLYFIN => "\uE8B2",
-        Models.SourceType.PLEX => "\uE8F1",
-        _ => "\uE7F4",
+        SourceType.M3U_URL => G.Link,
+        SourceType.M3U_FILE => G.Folder,
+        SourceType.XTREAM => G.Tv,
+        SourceType.STALKER => G.Server,
+        SourceType.JELLYFIN => G.Movie,
+        SourceType.PLEX => G.Series,
+        _ => G.Tv,
     };
     /// <summary>
     /// Shows just the file name for local files and only host:port for URLs; a value that isn't an
@@ -374,10 +374,10 @@ public sealed class PlaylistCard : CommunityToolkit.Mvvm.ComponentModel.Observab
     {
         get
         {
-            if (Entity.Type == Models.SourceType.M3U_FILE) return Path.GetFileName(Entity.Url);
+            if (Entity.Type == SourceType.M3U_FILE) return Path.GetFileName(Entity.Url);
             // Jellyfin prefers the remote, then the local, then the stored URL, matching the order
             // used when saving.
-            var raw = Entity.Type == Models.SourceType.JELLYFIN
+            var raw = Entity.Type == SourceType.JELLYFIN
                 ? Entity.JellyfinRemoteUrl ?? Entity.JellyfinLocalUrl ?? Entity.Url
                 : Entity.Url;
             return Uri.TryCreate(raw, UriKind.Absolute, out var u) ? u.Authority : raw;

@@ -1,5 +1,6 @@
 using System;
 using Nova.Models;
+using Nova.Ui;
 
 namespace Nova.Views;
 
@@ -17,7 +18,7 @@ public sealed class RecentCardItem
     public string Art { get; }
     public double Progress => Entity.Progress;
     public bool HasProgress => Entity.PositionMs > 0;
-    public string Glyph => Entity.Kind switch { "MOVIE" => "\uE8B2", "SERIES" => "\uE8F1", _ => "\uE7F4" };
+    public string Glyph => Entity.Kind switch { "MOVIE" => G.Movie, "SERIES" => G.Series, _ => G.Tv };
     public string LeftText
     {
         get

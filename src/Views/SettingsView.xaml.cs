@@ -411,7 +411,7 @@ namespace Nova.Views
                         Child = new Border
                         {
                             CornerRadius = new CornerRadius(16), Background = new SolidColorBrush(c),
-                            Child = new TextBlock { Text = selected ? "\uE73E" : "", Style = (Style)FindResource("Nova.Icon"),
+                            Child = new TextBlock { Text = selected ? G.Check : "", Style = (Style)FindResource("Nova.Icon"),
                                 Foreground = Brushes.Black, FontSize = 15 }
                         }
                     }
@@ -599,7 +599,7 @@ namespace Nova.Views
                 var face = new StackPanel { Orientation = Orientation.Horizontal };
                 face.Children.Add(new TextBlock
                 {
-                    Text = "\uEA8F", Style = (Style)FindResource("Nova.Icon"), FontSize = 13,
+                    Text = G.Alarm, Style = (Style)FindResource("Nova.Icon"), FontSize = 13,
                     Foreground = (Brush)FindResource("Nova.Amber"), Margin = new Thickness(0, 0, 8, 0)
                 });
                 face.Children.Add(new TextBlock { Text = r.Title, VerticalAlignment = VerticalAlignment.Center });
@@ -663,7 +663,7 @@ namespace Nova.Views
                 var face = new StackPanel { Orientation = Orientation.Horizontal };
                 face.Children.Add(new TextBlock
                 {
-                    Text = ov.Hidden ? "\uED1A" : "\uE70F", Style = (Style)FindResource("Nova.Icon"),
+                    Text = ov.Hidden ? "\uED1A" : G.Edit, Style = (Style)FindResource("Nova.Icon"),
                     FontSize = 13, Margin = new Thickness(0, 0, 8, 0)
                 });
                 face.Children.Add(new TextBlock { Text = $"{ov.OriginalName}: {string.Join(", ", what)}", VerticalAlignment = VerticalAlignment.Center });
@@ -746,7 +746,7 @@ namespace Nova.Views
             bool set = Cfg.ParentalPin != null;
             int count = Cfg.LockedGroups.Count;
             PinStatus.Text = set ? $"On. {count} categor{(count == 1 ? "y" : "ies")} locked" : "Off. Set a PIN to lock categories";
-            PinGlyph.Text = set ? "\uE72E" : "\uE785";
+            PinGlyph.Text = set ? G.Lock : "\uE785";
             PinGlyph.Foreground = set ? (Brush)FindResource("Nova.Accent") : (Brush)FindResource("Nova.TextDim");
             SetPinBtn.Content = set ? "Change PIN" : "Set PIN";
             ClearPinBtn.Visibility = set ? Visibility.Visible : Visibility.Collapsed;
@@ -1268,9 +1268,9 @@ namespace Nova.Views
 
             (string glyph, Brush back, Brush fore) = p switch
             {
-                UpdatePhase.Failed => ("\uE7BA", (Brush)FindResource("Nova.Surface3"), (Brush)FindResource("Nova.Amber")),
-                _ when pending => ("\uE896", (Brush)FindResource("Nova.AccentSoft"), accent),
-                UpdatePhase.UpToDate => ("\uE73E", (Brush)FindResource("Nova.AccentSoft"), accent),
+                UpdatePhase.Failed => (G.CloudOff, (Brush)FindResource("Nova.Surface3"), (Brush)FindResource("Nova.Amber")),
+                _ when pending => (G.Download, (Brush)FindResource("Nova.AccentSoft"), accent),
+                UpdatePhase.UpToDate => (G.Check, (Brush)FindResource("Nova.AccentSoft"), accent),
                 _ => ("\uE895", (Brush)FindResource("Nova.Surface3"), (Brush)FindResource("Nova.TextDim"))
             };
             UpdateGlyph.Text = glyph; UpdateGlyph.Foreground = fore; UpdateBadge.Background = back;
