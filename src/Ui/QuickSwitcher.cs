@@ -110,7 +110,7 @@ public sealed class QuickSwitcher : Window
         bd.Name = "bd";
         bd.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
         bd.SetValue(Border.PaddingProperty, new Thickness(12, 9, 12, 9));
-        bd.SetValue(Border.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
+        bd.SetValue(Border.BackgroundProperty, Brushes.Transparent);
 
         var icon = new FrameworkElementFactory(typeof(TextBlock));
         icon.SetValue(FrameworkElement.StyleProperty, FindResource("Nova.Icon"));

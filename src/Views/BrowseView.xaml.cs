@@ -110,7 +110,7 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
         if (mp != null) _previewStop.ContinueWith(_ => { try { mp.Stop(); mp.Dispose(); media?.Dispose(); } catch { } }, TaskScheduler.Default);
     }
 
-    public bool HandleKey(System.Windows.Input.KeyEventArgs e)
+    public bool HandleKey(KeyEventArgs e)
     {
         if (e.Key == Key.F && Keyboard.Modifiers == ModifierKeys.Control)
         { SearchBox.Focus(); SearchBox.SelectAll(); return true; }
@@ -122,7 +122,7 @@ public partial class BrowseView : UserControl, INavView, INotifyPropertyChanged,
             {
                 // SelectedIndex is -1 when nothing is selected; this moves to the first row.
                 ChannelList.SelectedIndex = Math.Max(0, ChannelList.SelectedIndex);
-                (ChannelList.ItemContainerGenerator.ContainerFromIndex(ChannelList.SelectedIndex) as System.Windows.Controls.ListBoxItem)?.Focus();
+                (ChannelList.ItemContainerGenerator.ContainerFromIndex(ChannelList.SelectedIndex) as ListBoxItem)?.Focus();
             }
             // Down is consumed even in grid view, so it doesn't fall through to other handlers.
             return true;

@@ -46,7 +46,7 @@ public partial class GuideView : UserControl, INavView
     Nova.Services.AppState S => App.State;
 
     public string RailKey => "guide";
-    public System.Windows.Media.TranslateTransform Shift { get; } = new();
+    public TranslateTransform Shift { get; } = new();
 
     List<GuideRow> _rows = [];
     readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(30) }, _searchDebounce = new() { Interval = TimeSpan.FromMilliseconds(250) };

@@ -38,8 +38,8 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
         _four = new RadioButton { Style = (Style)FindResource("Nova.Chip"), Content = "4 pictures", GroupName = "mv", Margin = new Thickness(0) };
         _two.Checked += (_, _) => SetLayout(2);
         _four.Checked += (_, _) => SetLayout(4);
-        var layout = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-        layout.Children.Add(new TextBlock { Text = "Click a picture to hear it. Each one uses its own connection to your provider.", Style = (Style)FindResource("Nova.Dim"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 18, 0) });
+        var layout = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+        layout.Children.Add(new TextBlock { Text = "Click a picture to hear it. Each one uses its own connection to your provider.", Style = (Style)FindResource("Nova.Dim"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 18, 0) });
         layout.Children.Add(_two);
         layout.Children.Add(_four);
         DockPanel.SetDock(layout, Dock.Right);
@@ -189,12 +189,12 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
                     CornerRadius = new CornerRadius(8),
                     Child = new StackPanel
                     {
-                        HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                        VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                        HorizontalAlignment = HorizontalAlignment.Center,
+                        VerticalAlignment = VerticalAlignment.Center,
                         Children =
                         {
                             new TextBlock { Text = G.Add, Style = (Style)FindResource("Nova.Icon"), FontSize = 30, Foreground = (Brush)FindResource("Nova.Accent") },
-                            new TextBlock { Text = "Add a channel", FontFamily = (System.Windows.Media.FontFamily)FindResource("Nova.Display"), FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Center },
+                            new TextBlock { Text = "Add a channel", FontFamily = (FontFamily)FindResource("Nova.Display"), FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Center },
                         },
                     },
                 },
@@ -236,9 +236,9 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
         DockPanel.SetDock(t.Speaker, Dock.Left);
         var number = new TextBlock { Text = t.Channel.Number.ToString(), Style = (Style)FindResource("Nova.Number"), FontSize = 28, Margin = new Thickness(0, 0, 12, 0) };
         DockPanel.SetDock(number, Dock.Left);
-        var stack = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
-        t.Name = new TextBlock { Text = t.Channel.Name, FontFamily = (System.Windows.Media.FontFamily)FindResource("Nova.Display"), FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis };
-        t.Now = new TextBlock { FontSize = 12.5, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF)), TextTrimming = TextTrimming.CharacterEllipsis };
+        var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        t.Name = new TextBlock { Text = t.Channel.Name, FontFamily = (FontFamily)FindResource("Nova.Display"), FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis };
+        t.Now = new TextBlock { FontSize = 12.5, Foreground = new SolidColorBrush(Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF)), TextTrimming = TextTrimming.CharacterEllipsis };
         stack.Children.Add(t.Name);
         stack.Children.Add(t.Now);
         var info = new DockPanel();
@@ -248,7 +248,7 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
         info.Children.Add(stack);
         glass.Children.Add(new Border
         {
-            VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
+            VerticalAlignment = VerticalAlignment.Bottom,
             Background = (Brush)FindResource("Nova.BottomScrim"),
             Padding = new Thickness(16, 40, 16, 12),
             IsHitTestVisible = false,
@@ -256,7 +256,7 @@ public sealed class MultiViewView : UserControl, INavView, IDisposable
         });
 
         // tile controls
-        var controls = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Top, Margin = new Thickness(8) };
+        var controls = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(8) };
         Button Ctrl(string glyph, string tip, Action a)
         {
             var b = new Button { Style = (Style)FindResource("Nova.PlayerButton"), Content = glyph, ToolTip = tip, Width = 36, Height = 36, FontSize = 14, Margin = new Thickness(3, 0, 0, 0) };

@@ -288,7 +288,7 @@ namespace Nova.Views
                 b.Click += (_, _) => { step(d); val.Text = value(); ApplyAdjustments(); };
                 return b;
             }
-            var stepper = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var stepper = new StackPanel { Orientation = Orientation.Horizontal };
             stepper.Children.Add(StepButton("", -1));
             stepper.Children.Add(val);
             stepper.Children.Add(StepButton("", 1));

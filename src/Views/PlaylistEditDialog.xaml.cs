@@ -391,6 +391,6 @@ public sealed class PlaylistCard : CommunityToolkit.Mvvm.ComponentModel.Observab
     private string _status = "Checking…";
     public string Status { get => _status; set => SetProperty(ref _status, value); }
 
-    private System.Windows.Media.Brush _statusBrush = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["Nova.TextDim"];
+    private System.Windows.Media.Brush _statusBrush = (System.Windows.Media.Brush)Application.Current.Resources["Nova.TextDim"];
     public System.Windows.Media.Brush StatusBrush { get => _statusBrush; set => SetProperty(ref _statusBrush, value); }
 }

@@ -45,7 +45,7 @@ public partial class PlaylistsView : UserControl, INavView
         {
             var exists = File.Exists(p.Url);
             c.Status = exists ? "Local file" : "File missing";
-            c.StatusBrush = (Brush)System.Windows.Application.Current.Resources[exists ? "Nova.Accent" : "Nova.Red"];
+            c.StatusBrush = (Brush)Application.Current.Resources[exists ? "Nova.Accent" : "Nova.Red"];
             return;
         }
 
@@ -61,8 +61,8 @@ public partial class PlaylistsView : UserControl, INavView
 
         c.Status = ok ? "Online" : "Unreachable";
         c.StatusBrush = ok
-            ? (Brush)System.Windows.Application.Current.FindResource("Nova.Accent")
-            : (Brush)System.Windows.Application.Current.Resources["Nova.Red"];
+            ? (Brush)Application.Current.FindResource("Nova.Accent")
+            : (Brush)Application.Current.Resources["Nova.Red"];
     }
 
     /// <summary>

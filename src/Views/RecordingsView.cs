@@ -41,9 +41,9 @@ public sealed class RecordingsView : UserControl, INavView
 
         var actions = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Center
         };
         var record = new Button { Style = (Style)FindResource("Nova.Primary"), Content = "Record a channel now" };
         record.Click += async (_, _) =>
@@ -231,8 +231,8 @@ public sealed class RecordingsView : UserControl, INavView
 
         var buttons = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center
+            Orientation = Orientation.Horizontal,
+            VerticalAlignment = VerticalAlignment.Center
         };
         foreach (var (label, act, primary) in actions)
         {
@@ -259,13 +259,13 @@ public sealed class RecordingsView : UserControl, INavView
                 Height = 10,
                 Fill = (Brush)FindResource("Nova.Red"),
                 Margin = new Thickness(0, 0, 12, 0),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             };
             DockPanel.SetDock(live, Dock.Left);
             grid.Children.Add(live);
         }
 
-        var text = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
+        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(new TextBlock
         {
             Text = title,

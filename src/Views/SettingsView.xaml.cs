@@ -921,7 +921,7 @@ namespace Nova.Views
             try
             {
                 // A real config is a few hundred bytes; this is someone's wrong file.
-                if (new System.IO.FileInfo(dlg.FileName).Length > 64 * 1024)
+                if (new FileInfo(dlg.FileName).Length > 64 * 1024)
                 { Dialog.Alert("That's not a WireGuard config", "The file is far too big to be a WireGuard config."); return; }
                 text = File.ReadAllText(dlg.FileName);
             }
