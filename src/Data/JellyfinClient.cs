@@ -100,10 +100,10 @@ public sealed class JellyfinClient : IMediaMetadataSource
         await Task.WhenAll(liveT, moviesT, seriesT);
 
         // Folder-discovered shows merge into series alphabetically, case-insensitively.
-        var series = seriesT.Result.Concat(moviesT.Result.Item2)
+        var series = seriesT.Result.Concat(moviesT.Result.loose)
             .OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
 
-        return new PlaylistContent { Live = liveT.Result, Movies = moviesT.Result.Item1, Series = series };
+        return new PlaylistContent { Live = liveT.Result, Movies = moviesT.Result.movies, Series = series };
     }
 
     /// <summary>
