@@ -43,7 +43,7 @@ public partial class GuideView : UserControl, INavView
     /// <summary>How far left of the now-line the view lands when it scrolls to now.</summary>
     const double NowLeadPx = 45 * PxPerMin;
 
-    Nova.Services.AppState S => App.State;
+    AppState S => App.State;
 
     public string RailKey => "guide";
     public TranslateTransform Shift { get; } = new();
@@ -218,9 +218,8 @@ public partial class GuideView : UserControl, INavView
                 if (!(SearchText.Matches(ch.Name, needle) || ch.Number.ToString() == search
                     || (cur != null && (SearchText.Matches(cur.Title, needle) || SearchText.Matches(GenreLabel(cur), needle))))) continue;
             }
-            var number = ch.Number;
             // Cells are built lazily by the row, only for the span inside the current window.
-            rows.Add(new GuideRow(number, ch, _window, row =>
+            rows.Add(new GuideRow(ch.Number, ch, _window, row =>
                 BuildCells(row, guide[ch.EpgId!], nowMs, _reminderSet)));   // read when the row builds, as _recordSet is
         }
         _rows = rows;
@@ -646,7 +645,7 @@ public partial class GuideView : UserControl, INavView
             Add(S.HasReminder(c.Channel, p) ? "Cancel reminder" : "Remind me", () => S.ToggleReminder(c.Channel, p));
         if (p.StopMs > now)
         {
-            Add(S.RuleFor(c.Channel, p, "REMIND") != null ? "Stop reminding me of every episode" : "Remind me of every episode",
+            Add(S.RuleFor(c.Channel, p, SeriesRule.Remind) != null ? "Stop reminding me of every episode" : "Remind me of every episode",
                 () => S.ToggleRemindRule(c.Channel, p));
             AddSeparator();
             Add(S.Recorder.IsScheduled(c.Channel, p) ? "Cancel recording" : p.IsLiveNow(now) ? "Record to the end" : "Record",

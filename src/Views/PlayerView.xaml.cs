@@ -37,7 +37,7 @@ namespace Nova.Views
         private int _wdStill;
         private DateTime _mediaStartedAt;
 
-        private (PlaylistEntity, Channel)? _backup; // playing this channel from another playlist
+        private (PlaylistEntity Playlist, Channel Channel)? _backup; // playing this channel from another playlist
         private bool _backupTried;
 
         private DateTime? _livePausedAt;
@@ -48,7 +48,7 @@ namespace Nova.Views
         private bool _showRemaining;
         private bool _earlyUpNextOffered;
 
-        private Nova.Services.AppState S => App.State;
+        private AppState S => App.State;
         public Channel Playing => _channel;
 
         private readonly MediaPlayer _mp;
@@ -503,12 +503,12 @@ namespace Nova.Views
             {
                 var found = await S.FindBackupAsync(_channel);
                 if (found is not { } bk || token != _playToken || _disposed) return false;
-                string url = await S.ResolveBackupUrlAsync(bk.Item1, bk.Item2, default);
+                string url = await S.ResolveBackupUrlAsync(bk.Playlist, bk.Channel, default);
                 if (token != _playToken || _disposed) return false;
                 _backup = bk;
                 _reconnectAttempt = 0;
-                App.Trace($"backup: {_channel.Name} from playlist {bk.Item1.Id}");
-                ShowToast($"{_channel.Name} isn't working on {S.ActivePlaylist?.Name}. Playing it from {bk.Item1.Name}");
+                App.Trace($"backup: {_channel.Name} from playlist {bk.Playlist.Id}");
+                ShowToast($"{_channel.Name} isn't working on {S.ActivePlaylist?.Name}. Playing it from {bk.Playlist.Name}");
                 UpdateChrome();
                 StartMedia(url, 0);
                 return true;
@@ -890,7 +890,7 @@ namespace Nova.Views
             ResetWatchdog();
             if (_channel.IsLive) ResetLiveEdge();
             var media = VlcEngine.NewMedia(url, S.Settings, _channel.IsLive,
-                _backup?.Item1.UserAgent, _backup?.Item1.HttpReferrer);
+                _backup?.Playlist.UserAgent, _backup?.Playlist.HttpReferrer);
             if (startMs > 1000)
                 media.AddOption($":start-time={(startMs / 1000.0).ToString("0.0", CultureInfo.InvariantCulture)}");
 
@@ -928,7 +928,7 @@ namespace Nova.Views
             var probe = attempt == 1 && _currentUrl is { } cu && _backup == null
                 ? await ProbeAsync(cu) : (null, false);
             if (token != _playToken || _disposed) return;
-            if (probe.Item1 is { } deadMsg)
+            if (probe.DeadMessage is { } deadMsg)
             {
                 FailOrBackup(deadMsg);
                 return;
@@ -936,7 +936,7 @@ namespace Nova.Views
 
             // If the probe timed out, or by the third attempt, try another playlist that has
             // this channel rather than spending every attempt on the same server.
-            if ((probe.Item2 || attempt == 3) && _channel.IsLive && !_backupTried && await TryBackupAsync())
+            if ((probe.TimedOut || attempt == 3) && _channel.IsLive && !_backupTried && await TryBackupAsync())
                 return;
             if (token != _playToken || _disposed) return;
 
@@ -951,7 +951,7 @@ namespace Nova.Views
                 await Task.Delay(1500 * attempt, cts.Token);
                 if (token != _playToken || _disposed) return;
                 string url = _backup is { } bk
-                    ? await S.ResolveBackupUrlAsync(bk.Item1, bk.Item2, cts.Token)
+                    ? await S.ResolveBackupUrlAsync(bk.Playlist, bk.Channel, cts.Token)
                     : await S.ResolveUrlAsync(_channel, cts.Token);
                 if (token != _playToken || _disposed) return;
                 StartMedia(url, _channel.IsLive ? 0 : _lastPosMs);
@@ -991,7 +991,7 @@ namespace Nova.Views
 
             TopTitle.Text = live ? $"{_channel.Number}   {_channel.Name}" : _channel.Name;
             TopSub.Text = (_channel.Id.Contains("_cu_") ? "Catch-up" : _channel.Group)
-                + (_backup is { } bk ? $"  ·  playing from {bk.Item1.Name} (backup)" : "");
+                + (_backup is { } bk ? $"  ·  playing from {bk.Playlist.Name} (backup)" : "");
             Img.SetUrl(TopLogo, _channel.LogoUrl);
             FavBtn.Content = S.IsFavorite(_channel) ? G.Star : G.StarOutline;
             FavBtn.Foreground = S.IsFavorite(_channel) ? (Brush)FindResource("Nova.Amber") : Brushes.White;

@@ -229,7 +229,7 @@ namespace Nova.Views
 
             var hidden = Cfg.HiddenGroups.Count;
             StLibrary.Text = $"Refresh every {Cfg.AutoRefreshHours} h" + (hidden > 0 ? $", {hidden} hidden" : "");
-            var alerts = S.ActivePlaylist is { } ap ? S.Store.SeriesRules(ap.Id).Count(r => r.Match == "KEYWORD") : 0;
+            var alerts = S.ActivePlaylist is { } ap ? S.Store.SeriesRules(ap.Id).Count(r => r.Match == SeriesRule.ByKeyword) : 0;
             StNotifications.Text = (Cfg.ReminderLeadMinutes == 0 ? "At the start" : $"{Cfg.ReminderLeadMinutes} min before")
                 + (alerts > 0 ? $", {alerts} alert{(alerts == 1 ? "" : "s")}" : "");
             StParental.Text = Cfg.ParentalPin == null ? "No PIN" : $"PIN on, {Cfg.LockedGroups.Count} locked";
@@ -582,7 +582,7 @@ namespace Nova.Views
         {
             AlertList.Children.Clear();
             var rules = S.ActivePlaylist is { } p
-                ? S.Store.SeriesRules(p.Id).Where(r => r.Match == "KEYWORD").ToList()
+                ? S.Store.SeriesRules(p.Id).Where(r => r.Match == SeriesRule.ByKeyword).ToList()
                 : new List<SeriesRule>();
             if (rules.Count == 0)
             {
