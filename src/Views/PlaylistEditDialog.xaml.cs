@@ -275,7 +275,7 @@ public partial class PlaylistEditDialog : Window
         entity.Username = UserPanel.Visibility == Visibility.Visible ? UserBox.Text.Trim() is { Length: > 0 } u ? u : null : null;
         // Fields of hidden panels are cleared rather than kept, so switching type away from Xtream
         // or Plex drops stale credentials.
-        entity.Password = PassPanel.Visibility == Visibility.Visible ? uw(Password) : null;
+        entity.Password = PassPanel.Visibility == Visibility.Visible ? TrimmedOrNull(Password) : null;
         entity.MacAddress = _type == SourceType.STALKER ? MacBox.Text.Trim() is { Length: > 0 } m ? m : null : null;
 
         switch (_type)
@@ -337,7 +337,7 @@ public partial class PlaylistEditDialog : Window
     /// <summary>
     /// Blank or whitespace-only input becomes null; otherwise the value is trimmed.
     /// </summary>
-    internal static string? uw(string s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    internal static string? TrimmedOrNull(string s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }
 
 /// <summary>Display wrapper used by the playlist manage screen.</summary>

@@ -227,7 +227,7 @@ public sealed class RecordingsView : UserControl, INavView
 
     private void Row(bool dot, string title, string sub, params (string Label, Action Do, bool Primary)[] actions)
     {
-        var grid = new DockPanel();
+        var dock = new DockPanel();
 
         var buttons = new StackPanel
         {
@@ -249,7 +249,7 @@ public sealed class RecordingsView : UserControl, INavView
         DockPanel.SetDock(buttons, Dock.Right);
         // Buttons are docked right before the text is added, so the text fills the remaining width
         // and is trimmed instead of pushing the buttons off the row.
-        grid.Children.Add(buttons);
+        dock.Children.Add(buttons);
 
         if (dot)
         {
@@ -262,7 +262,7 @@ public sealed class RecordingsView : UserControl, INavView
                 VerticalAlignment = VerticalAlignment.Center
             };
             DockPanel.SetDock(live, Dock.Left);
-            grid.Children.Add(live);
+            dock.Children.Add(live);
         }
 
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -281,7 +281,7 @@ public sealed class RecordingsView : UserControl, INavView
             FontSize = 13,
             Margin = new Thickness(0, 2, 0, 0)
         });
-        grid.Children.Add(text);
+        dock.Children.Add(text);
 
         _body.Children.Add(new Border
         {
@@ -291,7 +291,7 @@ public sealed class RecordingsView : UserControl, INavView
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(16, 12, 12, 12),
             Margin = new Thickness(0, 0, 0, 8),
-            Child = grid
+            Child = dock
         });
     }
 

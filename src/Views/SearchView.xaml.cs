@@ -69,13 +69,13 @@ public partial class SearchView : UserControl, INavView
         var guide = s.Guide;
         // Favourites, guide and exclusion check are read on the UI thread and only the matching
         // runs on a worker thread.
-        var b = await Task.Run(() => Search(c, guide, q, favs, s.IsExcluded));
+        var found = await Task.Run(() => Search(c, guide, q, favs, s.IsExcluded));
         if (v != _version) return;
-        _results = b;
+        _results = found;
         UpdateTabs(
-            b.Count(r => r.Channel.Kind == ContentKind.LIVE),
-            b.Count(r => r.Channel.Kind == ContentKind.MOVIE),
-            b.Count(r => r.Channel.Kind == ContentKind.SERIES));
+            found.Count(r => r.Channel.Kind == ContentKind.LIVE),
+            found.Count(r => r.Channel.Kind == ContentKind.MOVIE),
+            found.Count(r => r.Channel.Kind == ContentKind.SERIES));
         Show();
     }
 
@@ -116,7 +116,7 @@ public partial class SearchView : UserControl, INavView
         var horizon = now + 24 * 3600 * 1000;
         var hits = new List<(Channel Ch, int Rank, Programme? P, string? Note)>();
         bool Has(string hay) => SearchText.ContainsAll(hay, tokens);
-        void Att(List<Channel> list, string[] folded)
+        void Collect(List<Channel> list, string[] folded)
         {
             for (int i = 0; i < list.Count; i++)
             {
@@ -157,9 +157,9 @@ public partial class SearchView : UserControl, INavView
                 }
             }
         }
-        Att(c.Live, live);
-        Att(c.Movies, movies);
-        Att(c.Series, series);
+        Collect(c.Live, live);
+        Collect(c.Movies, movies);
+        Collect(c.Series, series);
         // Ordered by rank, then favourites, then earliest start for upcoming hits, then shorter
         // names; capped at 1500 results.
         return hits

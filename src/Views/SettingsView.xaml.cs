@@ -152,7 +152,7 @@ namespace Nova.Views
             NotifyRecordingsSw.IsChecked = Cfg.NotifyRecordings;
             Check(LeadChips, Cfg.ReminderLeadMinutes.ToString());
             BuildAlerts();
-            Check(ScaleChips, Nova.Ui.UiScale.Fixed(Cfg.UiScale) is { } ui_scale ? ui_scale.ToString(CultureInfo.InvariantCulture) : "AUTO");
+            Check(ScaleChips, UiScale.Fixed(Cfg.UiScale) is { } scale ? scale.ToString(CultureInfo.InvariantCulture) : "AUTO");
             UpdateScaleText();
             RecFolderText.Text = S.Recorder.Folder;
             Check(PaddingChips, Cfg.RecordingPaddingMinutes.ToString());
@@ -273,7 +273,7 @@ namespace Nova.Views
                 // The Tag on a TextBox is its placeholder and is already added above, so it is
                 // skipped here. The "group" marker is layout, not text, so it never counts as a
                 // match.
-                if (o is FrameworkElement fe && fe.Tag is string tag && o is not TextBox && (string)tag != "group")
+                if (o is FrameworkElement fe && fe.Tag is string tag && o is not TextBox && tag != "group")
                     parts.Add(tag);                                                          // a widget's help text
                 if (o is DependencyObject dob)
                     foreach (var child in LogicalTreeHelper.GetChildren(dob))
@@ -489,8 +489,8 @@ namespace Nova.Views
 
         private void UpdateScaleText()
         {
-            var now = $"{Nova.Ui.UiScale.Value * 100:0}%";
-            ScaleSub.Text = Nova.Ui.UiScale.Fixed(Cfg.UiScale) is null
+            var now = $"{UiScale.Value * 100:0}%";
+            ScaleSub.Text = UiScale.Fixed(Cfg.UiScale) is null
                 ? $"Auto fits Nova to your screen and window, now {now}. Pick a size to fix it, for example bigger for a TV across the room"
                 : $"Fixed at {now}. Auto fits Nova to your screen and window size instead";
         }
@@ -623,7 +623,7 @@ namespace Nova.Views
         private void OnAddAlert(object? s, RoutedEventArgs? e)
         {
             var text = AlertBox.Text.Trim();
-            if (Data.SearchText.Tokens(text).Length == 0)
+            if (SearchText.Tokens(text).Length == 0)
             { S.ShowToast("Type a team, show or film to be alerted about"); return; }
             if (S.ActivePlaylist == null)
             { S.ShowToast("Open a playlist first: alerts use its guide"); return; }
