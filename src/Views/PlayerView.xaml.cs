@@ -290,9 +290,9 @@ namespace Nova.Views
                 return b;
             }
             var stepper = new StackPanel { Orientation = Orientation.Horizontal };
-            stepper.Children.Add(StepButton("", -1));
+            stepper.Children.Add(StepButton("\uE738", -1));
             stepper.Children.Add(val);
-            stepper.Children.Add(StepButton("", 1));
+            stepper.Children.Add(StepButton(G.Add, 1));
             DockPanel.SetDock(stepper, Dock.Right);
             row.Children.Add(stepper);
             row.Children.Add(new TextBlock
